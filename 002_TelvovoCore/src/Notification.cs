@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+
+
+namespace Telvovo.Core
+{
+    public class Notification
+    {
+        public enum NotificationType
+        {
+            OnPreCacheComplete,
+            OnCacheComplete
+        }
+        public string Title { get; set; }
+        public string Message { get; set; }
+        public string Language { get; set; }
+        public NotificationType Type { get; set; }
+
+        public static Notification Load(System.Xml.Linq.XElement elem)
+        {
+            Notification not = new Notification();
+            try
+            {
+                not.Title = elem.Element("Title").Value;
+                not.Message = elem.Element("Message").Value;
+                not.Language = elem.Attribute("Language").Value;
+                not.Type = (NotificationType)Enum.Parse(typeof(NotificationType), elem.Attribute("NotificationType").Value, true);
+            }
+            catch (Exception ex)
+            {
+                not.Title = ex.Message;
+            }
+
+            return not;
+        }
+
+        public static List<Notification> Load(System.Xml.Linq.XDocument doc)
+        {
+            List<Notification> notifications = new List<Notification>();
+            doc.Descendants("Notification").ToList().ForEach(n =>
+                {
+                    notifications.Add(Load(n));
+                });
+
+            return notifications;
+        }
+    }
+}

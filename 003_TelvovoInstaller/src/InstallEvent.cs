@@ -1,0 +1,4 @@
+namespace Telvovo.Installer
+{
+    public delegate void InstallEvent(object sender, InstallEventArg e);
+}
