@@ -267,5 +267,65 @@ namespace CylaRix {
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         [System.Runtime.InteropServices.DispIdAttribute(203)]
         public virtual extern bool IsDirty();
+
+        /// <summary>
+        /// Count and NotifyWindow come after every member above, as on IGameStreamQueue.
+        /// </summary>
+        [System.Runtime.InteropServices.DispIdAttribute(0xcf)]
+        public virtual extern int Count { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] [System.Runtime.InteropServices.DispIdAttribute(0xcf)] get; }
+
+        [System.Runtime.InteropServices.DispIdAttribute(0xd0)]
+        public virtual extern int NotifyWindow { [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)] [System.Runtime.InteropServices.DispIdAttribute(0xd0)] set; }
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnActivateEventHandler OnActivate;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnCreateEventHandler OnCreate;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnDestroyEventHandler OnDestroy;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnPromptForActivationCodeEventHandler OnPromptForActivationCode;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnBadActivationCodeEventHandler OnBadActivationCode;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnDownloadingBinariesEventHandler OnDownloadingBinaries;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnDownloadProgressEventHandler OnDownloadProgress;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnPreCacheCompleteEventHandler OnPreCacheComplete;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnCacheCompleteEventHandler OnCacheComplete;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnGameStartedEventHandler OnGameStarted;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnGameEndedEventHandler OnGameEnded;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnGameSessionViolationEventHandler OnGameSessionViolation;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnGameSessionExpiredEventHandler OnGameSessionExpired;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnInstallCompleteEventHandler OnInstallComplete;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnCustomSessionExpireNoticeEventHandler OnCustomSessionExpireNotice;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnCustomSessionExpiredEventHandler OnCustomSessionExpired;
+
+        [method: System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        public virtual extern event IGameStreamQueueEvents_OnGameUpdateEventHandler OnGameUpdate;
     }
 }

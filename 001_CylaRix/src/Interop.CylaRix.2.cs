@@ -201,5 +201,15 @@ namespace CylaRix
         /// </summary>
         [MethodImpl(MethodImplOptions.InternalCall), DispId(0xcb)]
         bool IsDirty();
+
+        /// <summary>
+        /// The number of queued games and the window that receives the queue's notifications.
+        /// Their DispIds are not known here; they are appended after IsDirty so that no slot moves.
+        /// </summary>
+        [DispId(0xcf)]
+        int Count { [MethodImpl(MethodImplOptions.InternalCall), DispId(0xcf)] get; }
+
+        [DispId(0xd0)]
+        int NotifyWindow { [MethodImpl(MethodImplOptions.InternalCall), DispId(0xd0)] set; }
     }
 }
