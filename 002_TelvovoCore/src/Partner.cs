@@ -8,7 +8,6 @@ using System.Xml.Linq;
 using System.Xml.XPath;
 
 using Telvovo.Core.Diagnostics;
-using Telvovo.Resources;
 
 namespace Telvovo.Core
 {

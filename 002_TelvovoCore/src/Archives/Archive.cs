@@ -6,7 +6,6 @@ using System.Web;
 
 using Telvovo.Core;
 using Telvovo.Core.Diagnostics;
-using Telvovo.Core.ServiceInterface;
 
 namespace Telvovo.Core.Archives
 {

@@ -135,7 +135,7 @@ namespace Telvovo.Core.Downloads
         /// the same destination can't be queued twice until its earlier download completes and is
         /// removed.
         /// </summary>
-        Dictionary<string, FileDownload> _files = new Dictionary<string, FileDownload>(); // key = destination file name
+        Dictionary<string, FileDownload> _files = new Dictionary<string, FileDownload>(StringComparer.OrdinalIgnoreCase); // key = destination file name
         /// <summary>
         /// FIFO consumed by GetNextJob and guarded by lock(_jobs).
         /// </summary>
@@ -872,9 +872,9 @@ namespace Telvovo.Core.Downloads
 
         /// <summary>
         /// A non-positive length falls back to an immediate full download that ignores
-        /// sourceOffset. The destination is lowercased and used as both the file name and the
-        /// _files key; with no cache map given, one is derived beside it, so "C:\Data\Level1.pak"
-        /// uses "c:\data\level1.map".
+        /// sourceOffset. The destination is used as both the file name and the _files key, whose
+        /// case is ignored; with no cache map given, one is derived beside it, so
+        /// "C:\Data\Level1.pak" uses "C:\Data\Level1.map".
         /// </summary>
         public void DownloadPartialFile(string source, string dest, long sourceOffset, long length, long sourceUTC, CacheMapAccessor cacheMap, object userData)
         {
@@ -885,7 +885,7 @@ namespace Telvovo.Core.Downloads
                 return;
             }
             Uri sourceUri = new Uri(source);
-            string destFile = dest.ToLower();
+            string destFile = dest;
         
             
             bool delCacheMap = false;

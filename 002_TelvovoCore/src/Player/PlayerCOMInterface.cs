@@ -11,7 +11,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Telvovo.Core.Diagnostics;
-using Telvovo.Core.Threading;
 using System.IO;
 using System.Windows.Threading;
 using System.Diagnostics;
@@ -80,20 +79,26 @@ namespace Telvovo.Core.Player
 			_playerThread = new Thread(new ThreadStart(() =>
 			{
 				_queue = new CylaRix.GameStreamQueueClass();
-				_queue.onCacheComplete += new CylaRix._IGameStreamQueueEvents_onCacheCompleteEventHandler(_queue_OnCacheComplete);
-				_queue.onDownloadProgress += new CylaRix._IGameStreamQueueEvents_onDownloadProgressEventHandler(_queue_OnDownloadProgress);
-				_queue.onGameEnded += new CylaRix._IGameStreamQueueEvents_onGameEndedEventHandler(_queue_OnGameEnded);
-				_queue.onGameSessionViolation += new CylaRix._IGameStreamQueueEvents_onGameSessionViolationEventHandler(_queue_OnGameSessionViolation);
-				_queue.onGameStarted += new CylaRix._IGameStreamQueueEvents_onGameStartedEventHandler(_queue_OnGameStarted);
-				_queue.onGameUpdate += new CylaRix._IGameStreamQueueEvents_onGameUpdateEventHandler(_queue_OnGameUpdate);
-				_queue.onInstallComplete += new CylaRix._IGameStreamQueueEvents_onInstallCompleteEventHandler(_queue_OnInstallComplete);
-				_queue.onPreCacheComplete += new CylaRix._IGameStreamQueueEvents_onPreCacheCompleteEventHandler(_queue_OnPreCacheComplete);
+				_queue.OnCacheComplete += new CylaRix.IGameStreamQueueEvents_OnCacheCompleteEventHandler(_queue_OnCacheComplete);
+				_queue.OnDownloadProgress += new CylaRix.IGameStreamQueueEvents_OnDownloadProgressEventHandler(_queue_OnDownloadProgress);
+				_queue.OnGameEnded += new CylaRix.IGameStreamQueueEvents_OnGameEndedEventHandler(_queue_OnGameEnded);
+				_queue.OnGameSessionViolation += new CylaRix.IGameStreamQueueEvents_OnGameSessionViolationEventHandler(_queue_OnGameSessionViolation);
+				_queue.OnGameStarted += new CylaRix.IGameStreamQueueEvents_OnGameStartedEventHandler(_queue_OnGameStarted);
+				_queue.OnGameUpdate += new CylaRix.IGameStreamQueueEvents_OnGameUpdateEventHandler(_queue_OnGameUpdate);
+				_queue.OnInstallComplete += new CylaRix.IGameStreamQueueEvents_OnInstallCompleteEventHandler(_queue_OnInstallComplete);
+				_queue.OnPreCacheComplete += new CylaRix.IGameStreamQueueEvents_OnPreCacheCompleteEventHandler(_queue_OnPreCacheComplete);
 
-				ready.Set();				
+				// The thread owns the Dispatcher that every call below goes through and serves it
+				// until Dispose shuts it down.
+				Dispatcher playerDispatcher = Dispatcher.CurrentDispatcher;
+				ready.Set();
+				Dispatcher.Run();
 			}));
 			// Apartment state must be set before Start, because SetApartmentState throws once the
 			// thread is running; the queue is created in this STA.
 			_playerThread.SetApartmentState(ApartmentState.STA);
+			// Serving the Dispatcher does not hold the process open.
+			_playerThread.IsBackground = true;
 			_playerThread.Start();
 
 			ready.WaitOne();
@@ -336,7 +341,7 @@ namespace Telvovo.Core.Player
 			{
 				try
 				{
-					returnValue = (int)_queue.GameStatus[index];
+					returnValue = (int)_queue.get_GameStatus(index);
 				}
 				catch (Exception ex)
 				{
@@ -355,7 +360,7 @@ namespace Telvovo.Core.Player
 			{
 				try
 				{
-					returnValue = _queue.DownloadedBytes[index];
+					returnValue = _queue.get_DownloadedBytes(index);
 				}
 				catch (Exception ex)
 				{
@@ -378,7 +383,7 @@ namespace Telvovo.Core.Player
 			{
 				try
 				{
-					returnValue = _queue.TotalBytes[index];
+					returnValue = _queue.get_TotalBytes(index);
 				}
 				catch (Exception ex)
 				{
@@ -397,7 +402,7 @@ namespace Telvovo.Core.Player
 			{
 				try
 				{
-					returnValue = _queue.Titles[index];
+					returnValue = _queue.get_Titles(index);
 				}
 				catch (Exception ex)
 				{
@@ -420,7 +425,7 @@ namespace Telvovo.Core.Player
 			{
 				try
 				{
-					returnValue = _queue.TotalBytesToPlay[index];
+					returnValue = _queue.get_TotalBytesToPlay(index);
 				}
 				catch (Exception ex)
 				{
@@ -483,7 +488,7 @@ namespace Telvovo.Core.Player
 			{
 				try
 				{
-					returnvalue = _queue.ProductIDs[index];
+					returnvalue = _queue.get_ProductIDs(index);
 				}
 				catch (Exception ex)
 				{

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using Telvovo.Core.Partner;
+using static Telvovo.Core.Partner;
 using System.Xml;
 using Telvovo.Core.Messages;
 using Telvovo.Core.Diagnostics;

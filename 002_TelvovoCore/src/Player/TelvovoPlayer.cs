@@ -276,10 +276,6 @@ namespace Telvovo.Core.Player
                         // The player decides whether anything has changed; this loop only sets how
                         // often it is asked.
                         _playerInterface.SaveIfDirty();
-
-                        // WaitOne returns early when Dispose calls Set, so shutdown does not wait
-                        // out the rest of the minute.
-                        _exitEvent.WaitOne(60000);
                     }
                     catch (Exception ex)
                     {
@@ -287,6 +283,10 @@ namespace Telvovo.Core.Player
                         // does not stop later ones.
                         Diagnostics.LoggingController.LogError(ex, "");
                     }
+
+                    // WaitOne returns early when Dispose calls Set, so shutdown does not wait
+                    // out the rest of the minute.
+                    _exitEvent.WaitOne(60000);
                 }
             })).Start();
         }
