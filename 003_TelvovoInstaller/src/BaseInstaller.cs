@@ -122,7 +122,7 @@ namespace Telvovo.Installer
                 {
                     LoggingController.Log("New installer found.  Downloading...");
 
-                    fd.DownloadFile(ubuilder.ToString(), destinationPath);
+                    fd.DownloadFile(ubuilder.ToString(), destinationPath, null);
                     fd.Start(true);
 
                     if (!Helper.IsValidExe(destinationPath))
@@ -298,7 +298,7 @@ namespace Telvovo.Installer
 
                 //check for latest config file
                
-                _config = InstallerConfig.GetInstallerConfigFromServer(_partner.Security, installerConfigPath);
+                _config = InstallerConfig.GetInstallerConfigFromServer(_partner.Security, installerConfigPath, false);
                 if (_config == null)
                     throw new Exception("Unable to retrieve installer config");
 

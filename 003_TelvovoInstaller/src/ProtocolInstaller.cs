@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Telvovo.Core;
 using Telvovo.Core.Diagnostics;
 using System.IO;
 using Microsoft.Win32;

@@ -108,7 +108,7 @@ namespace Telvovo.Installer
                                 {
                                     try
                                     {
-                                        _installedGames = player.GetInstalledGames();
+                                        _installedGames = player.GetInstalledGamesLocalOnly();
                                         _gameLoadEvent.Set();
                                     }
                                     catch (Exception ex)
