@@ -419,7 +419,7 @@ namespace Telvovo.Installer
 
                     //Delete the directories emptied above, deepest first, stopping at the first one that is missing or not empty
                     string rootStub = _config.InstallDirectory.Replace(_config.InstallDirectoryRelative, "");
-                    string[] pathItems = _config.InstallDirectoryRelative.Split('\\');
+                    string[] pathItems = _config.InstallDirectoryRelative.Split('\\', '/');
 
                     for (int i = pathItems.Length - 1; i >= 0; --i)
                     {
@@ -431,7 +431,7 @@ namespace Telvovo.Installer
                                 path = Path.Combine(path, pathItems[j]);
                             }
 
-                            if (Directory.Exists(path) && Directory.GetFiles(path).Count() == 0)
+                            if (Directory.Exists(path) && Directory.GetFileSystemEntries(path).Length == 0)
                             {
                                 try
                                 {

@@ -504,14 +504,15 @@ namespace Telvovo.Core.Downloads
 
 
         /// <summary>
-        /// A failure in any worker stops the whole downloader; any exception from Stop is only
-        /// logged.
+        /// A failure in any worker is raised as a download error and stops the whole downloader;
+        /// any exception from Stop is only logged.
         /// </summary>
         void worker_OnDownloadJobError(object sender, DownloadThreadEventArgs args)
         {
             // Stop all threads
             try
             {
+                DoDownloadError(new FileDownloaderEventArgs() { FileUrl = args.Source, TotalSize = args.SourceLength, Message = args.Message });
                 Stop();
             }
             catch (Exception exc)

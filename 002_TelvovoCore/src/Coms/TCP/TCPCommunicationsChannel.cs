@@ -433,8 +433,6 @@ namespace Telvovo.Core.Coms.TCP
                         }
                         while (stream.DataAvailable);
                     }
-
-                    stream.Close();
                 }
             }
             catch (Exception ex)
