@@ -10,4 +10,6 @@ export STANDIN_DLL="$STUBS_BIN/StandIns.dll"
 export LD_LIBRARY_PATH="$STUBS_BIN${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export PATH="$STUBS_BIN:$PATH"
 export MONO_IOMAP=all
+# The COM stand-in calls into the runtime from a native call; preemptive suspend keeps that safe.
+export MONO_THREADS_SUSPEND=preemptive
 export STANDIN_STATE="${STANDIN_STATE:-${TMPDIR:-/tmp}/telvovo-standins}"

@@ -18,6 +18,9 @@ class Program
         var manager = new ClientManager();
         // A launcher ends its listener when asked to quit (CloseAllClients).
         manager.OnPartnerTerminate += (sender, e) => manager.Dispose();
+        // The listener opens its socket on its own thread: wait until it accepts.
+        for (int i = 0; i < 50 && !ClientManager.IsClientManagerRunning(); i++)
+            Thread.Sleep(100);
         PlayerMessage initialize = PlayerMessage.CreateMessageFromCommandLine(partnerID, partnerHost, new string[0]);
         Print("Initialize", ClientManager.SendListenerMessage(initialize, true));
         Console.WriteLine("Listener running: " + ClientManager.IsClientManagerRunning());

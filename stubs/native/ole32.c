@@ -18,8 +18,7 @@ typedef void MonoMethod;
 typedef void MonoObject;
 typedef void MonoString;
 
-extern MonoDomain* mono_get_root_domain(void);
-extern void* mono_thread_attach(MonoDomain*);
+extern MonoDomain* mono_domain_get(void);
 extern MonoAssembly* mono_domain_assembly_open(MonoDomain*, const char*);
 extern MonoImage* mono_assembly_get_image(MonoAssembly*);
 extern MonoClass* mono_class_from_name(MonoImage*, const char*, const char*);
@@ -55,8 +54,8 @@ int CoCreateInstance(const GUID* clsid, void* outer, unsigned int context, const
              clsid->d4[0], clsid->d4[1], clsid->d4[2], clsid->d4[3], clsid->d4[4], clsid->d4[5], clsid->d4[6], clsid->d4[7]);
     *out = NULL;
 
-    MonoDomain* domain = mono_get_root_domain();
-    mono_thread_attach(domain);
+    /* The caller is a managed thread: the stand-in is created in its own application domain. */
+    MonoDomain* domain = mono_domain_get();
     MonoMethod* create = create_method(domain);
     if (!create)
         return REGDB_E_CLASSNOTREG;
