@@ -15,7 +15,7 @@ namespace Telvovo.Core.Diagnostics
 
         public static Exception LastError { get; private set; }
 
-        public static string LogFile
+        private static string LogFile
         {
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telvovo", "Telvovo.log"); }
         }

@@ -16,15 +16,13 @@ namespace Telvovo.Core.Player
         private readonly Partner _partner;
         private readonly ManualResetEvent _stop = new ManualResetEvent(false);
         private Thread _checkThread;
-
-        public TimeSpan CheckInterval { get; set; }
+        private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(1);
 
         public event EventHandler OnUpdateAvailable;
 
         public UpdateManager(Partner partner)
         {
             _partner = partner;
-            CheckInterval = TimeSpan.FromHours(1);
         }
 
         public void Start()
