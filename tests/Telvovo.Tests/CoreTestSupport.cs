@@ -48,12 +48,14 @@ namespace Telvovo.Tests
         /// <summary>
         /// Compiles a one-file program against the built Telvovo.Core.dll (and its neighbours) into dir.
         /// </summary>
-        public static string CompileProgram(string dir, string name, string source)
+        public static string CompileProgram(string dir, string name, string source, params string[] moreReferences)
         {
             File.WriteAllText(Path.Combine(dir, name + ".cs"), source);
             string exe = Path.Combine(dir, name + ".exe");
             string core = typeof(Telvovo.Core.Partner).Assembly.Location;
             string references = "-r:" + core + " -r:" + Path.Combine(Path.GetDirectoryName(core), "CylaRix.dll");
+            foreach (string reference in moreReferences)
+                references += " -r:\"" + reference + "\"";
             using (var mcs = Process.Start(new ProcessStartInfo("mcs", "-nologo -out:\"" + exe + "\" " + references + " \"" + name + ".cs\"") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 string output = mcs.StandardOutput.ReadToEnd();
