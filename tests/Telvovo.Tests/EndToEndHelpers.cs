@@ -160,14 +160,7 @@ namespace Telvovo.Tests
     {
         public static bool Until(Func<bool> condition, TimeSpan timeout)
         {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                if (watch.Elapsed > timeout)
-                    return false;
-                Thread.Sleep(50);
-            }
-            return true;
+            return CoreTestSupport.WaitUntil(condition, (int)timeout.TotalMilliseconds);
         }
     }
 

@@ -207,24 +207,43 @@ namespace Telvovo.Tests
             return true;
         }
 
+        /// <summary>
+        /// Serves sourceFile as a newer TelvovoInstaller.exe and runs an older installer, which stops
+        /// with exit code 1 either way; the server is returned to be disposed after the checks.
+        /// </summary>
+        static PartnerServerProcess RunWithANewerServedInstaller(InstallerMachine machine, string sourceFile, out string served)
+        {
+            served = Path.Combine(machine.SiteInstallers, "TelvovoInstaller.exe");
+            File.Copy(machine.ServedFile(sourceFile), served);
+            File.SetLastWriteTimeUtc(served, DateTime.UtcNow);
+            var server = new PartnerServerProcess(machine.SiteDir);
+            try
+            {
+                string installer = machine.PrepareInstaller(machine.Temp.Sub("download"), server);
+                File.SetLastWriteTimeUtc(installer, DateTime.UtcNow.AddDays(-1));
+                string output;
+
+                int exit = machine.RunInstaller(installer, Args, out output);
+
+                Assert.True(1 == exit, output + machine.ReadLog());
+                return server;
+            }
+            catch
+            {
+                server.Dispose();
+                throw;
+            }
+        }
+
         [Fact]
         public void SelfUpdate_NewerInstallerOnTheServerIsDownloadedCheckedAndStartedAndTheRunStops()
         {
             using (var machine = new InstallerMachine())
             {
                 // Any managed exe will do as the newer installer; SampleGame leaves ran.txt beside itself.
-                string served = Path.Combine(machine.SiteInstallers, "TelvovoInstaller.exe");
-                File.Copy(machine.ServedFile("SampleGame.exe"), served);
-                File.SetLastWriteTimeUtc(served, DateTime.UtcNow);
-                using (var server = new PartnerServerProcess(machine.SiteDir))
+                string served;
+                using (RunWithANewerServedInstaller(machine, "SampleGame.exe", out served))
                 {
-                    string installer = machine.PrepareInstaller(machine.Temp.Sub("download"), server);
-                    File.SetLastWriteTimeUtc(installer, DateTime.UtcNow.AddDays(-1));
-                    string output;
-
-                    int exit = machine.RunInstaller(installer, Args, out output);
-
-                    Assert.True(1 == exit, output + machine.ReadLog());
                     string updateDir = Path.Combine(machine.TmpDir, "Telvovo", "demo");
                     string marker = Path.Combine(updateDir, "ran.txt");
                     Assert.True(Wait.Until(() => File.Exists(marker) && File.ReadAllText(marker).Contains("Arguments"), TimeSpan.FromSeconds(30)), machine.ReadLog());
@@ -240,18 +259,9 @@ namespace Telvovo.Tests
         {
             using (var machine = new InstallerMachine())
             {
-                string served = Path.Combine(machine.SiteInstallers, "TelvovoInstaller.exe");
-                File.Copy(machine.ServedFile("DemoPlugin.dll"), served);
-                File.SetLastWriteTimeUtc(served, DateTime.UtcNow);
-                using (var server = new PartnerServerProcess(machine.SiteDir))
+                string served;
+                using (RunWithANewerServedInstaller(machine, "DemoPlugin.dll", out served))
                 {
-                    string installer = machine.PrepareInstaller(machine.Temp.Sub("download"), server);
-                    File.SetLastWriteTimeUtc(installer, DateTime.UtcNow.AddDays(-1));
-                    string output;
-
-                    int exit = machine.RunInstaller(installer, Args, out output);
-
-                    Assert.True(1 == exit, output + machine.ReadLog());
                     WaitForTheRelaunchedInstaller(machine);
                     Assert.Contains("New installer not a valid exe", machine.ReadLog());
                     Assert.True(File.Exists(Path.Combine(machine.InstallDir, "ran.txt")), "the install did not go on");
