@@ -37,6 +37,8 @@ namespace Telvovo.Tests
                     Assert.Null(config);
                     Assert.False(File.Exists(dest));
                     string folder = "/installers/" + InstallerMachine.Host + "/";
+                    // The server's log lines arrive through its output a moment after its answers.
+                    Wait.Until(() => install.Server.RequestsSince(mark).Select(r => r.Split(' ')[1]).Distinct().Count() >= 3, TimeSpan.FromSeconds(10));
                     Assert.Equal(new[] { folder + "nosuch-installer-config.xml", folder + "telvovo-installer-config.xml", folder + "telvovo.installer.config.xml" },
                         install.Server.RequestsSince(mark).Select(r => r.Split(' ')[1]).Distinct());
                 }

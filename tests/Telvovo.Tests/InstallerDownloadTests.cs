@@ -54,6 +54,8 @@ namespace Telvovo.Tests
                     File.GetLastWriteTimeUtc(install.ServedFile("DemoData.bin")).ToFileTimeUtc(), null, null);
                 string outcome = RunToEnd(downloader, 30);
 
+                // The server's log lines arrive through its output a moment after its answers.
+                Wait.Until(() => install.Server.RequestsSince(mark).Count(r => r.StartsWith("GET")) >= 2, TimeSpan.FromSeconds(10));
                 var gets = install.Server.RequestsSince(mark).Where(r => r.StartsWith("GET")).ToList();
                 Assert.Equal("complete", outcome);
                 Assert.Equal(new[] { "bytes=524288-1048575", "bytes=1572864-1799999" },
@@ -81,6 +83,7 @@ namespace Telvovo.Tests
                 // Each chunk is tried three times; that takes well under a second here.
                 string outcome = RunToEnd(downloader, 10);
 
+                Wait.Until(() => install.Server.RequestsSince(mark).Any(r => r.Contains("-> 404")), TimeSpan.FromSeconds(10));
                 Assert.Contains(install.Server.RequestsSince(mark), r => r.StartsWith("GET /files/DemoData.bin") && r.Contains("-> 404"));
                 Assert.StartsWith("error", outcome);
             }
