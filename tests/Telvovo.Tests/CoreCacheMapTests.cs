@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using Telvovo.Core.Downloads.CacheMap;
 using Xunit;
 
@@ -40,6 +41,36 @@ namespace Telvovo.Tests
                     Assert.Equal(CacheFlag.NotCached, resized[1]);
                 }
                 Assert.Equal(5, new FileInfo(map).Length);
+            }
+            finally
+            {
+                CoreTestSupport.DeleteDirectory(dir);
+            }
+        }
+
+        /// <summary>
+        /// A download thread may still mark its chunk while the file's writer completes and closes the
+        /// map; the mark must then fail, not write into the unmapped view and end the process.
+        /// </summary>
+        [Fact]
+        public void MarkingBlocksWhileTheMapIsClosedDoesNotFault()
+        {
+            string dir = CoreTestSupport.NewTempDirectory();
+            try
+            {
+                for (int i = 0; i < 200; i++)
+                {
+                    var manager = new CacheMapManager(Path.Combine(dir, "Game.map"), 40960);
+                    CacheMapAccessor blocks = manager.GetCacheMapAccessor();
+                    bool closed = false;
+                    var marker = new Thread(() => { while (!closed) blocks.SetCached(0, 40960); });
+                    marker.Start();
+                    Thread.Sleep(1);
+                    manager.Dispose();
+                    closed = true;
+                    marker.Join();
+                    Assert.False(blocks.IsCached(0, 1));
+                }
             }
             finally
             {

@@ -88,5 +88,56 @@ namespace Telvovo.Tests
                 Assert.StartsWith("error", outcome);
             }
         }
+
+        /// <summary>
+        /// The file shrinks into its last chunk after its size was taken, so that chunk's range comes
+        /// back short: the chunk is not marked as cached, the error is raised after its retries, and
+        /// Start(true), as the installer config download calls it, returns.
+        /// </summary>
+        [Fact]
+        public void ChunkThatComesBackShort_IsNotCachedAndTheErrorEndsTheWaitOfStart()
+        {
+            using (var install = new InProcessInstall())
+            {
+                string dest = Path.Combine(install.Temp.Sub("Demo"), "DemoData.bin");
+                var downloader = new FileDownloader();
+                Assert.True(downloader.DownloadIfNewer(install.FileUrl("DemoData.bin"), dest, null));
+                byte[] served = File.ReadAllBytes(install.ServedFile("DemoData.bin"));
+                File.WriteAllBytes(install.ServedFile("DemoData.bin"), served.Take(3 * Chunk + 1000).ToArray());
+                string error = null;
+                downloader.OnDownloadError += (s, e) => error = e.Message;
+
+                var start = new Thread(() => downloader.Start(true)) { IsBackground = true };
+                start.Start();
+
+                Assert.True(start.Join(TimeSpan.FromSeconds(30)), "Start(true) did not return");
+                Assert.True(Wait.Until(() => error != null, TimeSpan.FromSeconds(10)), "no download error");
+                Assert.Equal(0, File.ReadAllBytes(Path.ChangeExtension(dest, ".map"))[3]);
+            }
+        }
+
+        [Fact]
+        public void PausedDownloader_FetchesNothingUntilResumed()
+        {
+            using (var install = new InProcessInstall())
+            {
+                string dest = Path.Combine(install.Temp.Sub("Demo"), "DemoData.bin");
+                var downloader = new FileDownloader();
+                downloader.Pause();
+                Assert.True(downloader.DownloadIfNewer(install.FileUrl("DemoData.bin"), dest, null));
+                int mark = install.Server.Log.Count;
+                var done = new ManualResetEvent(false);
+                downloader.OnDownloaderComplete += (s, e) => done.Set();
+
+                downloader.Start(false);
+                Assert.False(done.WaitOne(TimeSpan.FromSeconds(2)), "downloaded while paused");
+                Assert.DoesNotContain(install.Server.RequestsSince(mark), r => r.StartsWith("GET"));
+
+                downloader.Resume();
+                Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)), "no completion after Resume");
+                downloader.Stop();
+                Assert.True(File.ReadAllBytes(install.ServedFile("DemoData.bin")).SequenceEqual(File.ReadAllBytes(dest)));
+            }
+        }
     }
 }

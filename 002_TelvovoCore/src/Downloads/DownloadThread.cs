@@ -41,8 +41,8 @@ namespace Telvovo.Core.Downloads
         private System.Threading.ManualResetEvent _exitEvent = new ManualResetEvent(false);
 
         /// <summary>
-        /// Starts true and is set false only inside the worker thread once it begins. Terminate
-        /// sets it back to stop the loop.
+        /// Starts true and is set false by Run before the worker thread starts. Terminate sets it
+        /// back to stop the loop.
         /// </summary>
         bool _terminated = true;
 
@@ -155,6 +155,13 @@ namespace Telvovo.Core.Downloads
                     dataCount += bytesRead;
                 } while (bytesRead > 0 && dataCount < job.ChunkLength);
 
+                // A stream that ends early leaves the chunk incomplete, so it is neither written
+                // nor marked cached, and goes back for a retry.
+                if (dataCount < job.ChunkLength)
+                {
+                    throw new Exception("Incomplete chunk");
+                }
+
                 //write to local file
                 job.Writer.Write(job.LocalOffset, data, dataCount);
 
@@ -178,8 +185,17 @@ namespace Telvovo.Core.Downloads
             //no exceptions means that the full job was successfully read
         }
 
+        /// <summary>
+        /// The state is set before the worker starts, so a Terminate that comes first is not
+        /// undone by it.
+        /// </summary>
         public void Run()
         {
+            _exitEvent.Reset();
+            _terminateEvent.Reset();
+            _terminated = false;
+            _running = true;
+
             new Thread(() =>
             {
                 try
@@ -188,11 +204,6 @@ namespace Telvovo.Core.Downloads
                         { _newJobEvent,
                           _terminateEvent
                                                    };
-
-                    _exitEvent.Reset();
-                    _terminateEvent.Reset();
-                    _terminated = false;
-                    _running = true;
 
                     //wait for start
                     WaitHandle.WaitAny(waitHandles);

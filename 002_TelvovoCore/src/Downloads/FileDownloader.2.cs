@@ -64,7 +64,8 @@ namespace Telvovo.Core.Downloads
         /// </summary>
         ManualResetEvent _exitEvent = new ManualResetEvent(false);
         /// <summary>
-        /// Starts signalled; Pause clears it and Resume sets it again.
+        /// Starts signalled; Pause clears it and Resume sets it again. Workers wait on it, with
+        /// _terminateEvent, before taking a chunk.
         /// </summary>
         ManualResetEvent _pauseEvent = new ManualResetEvent(true);
         /// <summary>
@@ -131,7 +132,7 @@ namespace Telvovo.Core.Downloads
         #endregion
         #region Events
         /// <summary>
-        /// Keyed by the lowercased destination path; Dictionary.Add throws on a duplicate key, so
+        /// Keyed by the destination path, case ignored; Dictionary.Add throws on a duplicate key, so
         /// the same destination can't be queued twice until its earlier download completes and is
         /// removed.
         /// </summary>
@@ -343,12 +344,15 @@ namespace Telvovo.Core.Downloads
 
 
         /// <summary>
-        /// Returns null when stopped or when the queue is empty; in the empty case the event is
-        /// reset under the lock, so a chunk added afterwards sets it again.
+        /// Waits while paused, unless stopped. Returns null when stopped or when the queue is
+        /// empty; in the empty case the event is reset under the lock, so a chunk added afterwards
+        /// sets it again.
         /// </summary>
         internal DownloadChunk GetNextChunk()
         {
             DownloadChunk nextChunk = null;
+
+            WaitHandle.WaitAny(new WaitHandle[] { _pauseEvent, _terminateEvent });
 
             if (!_terminated)
             {
@@ -460,13 +464,16 @@ namespace Telvovo.Core.Downloads
         public event FileDownloadEvent OnDownloadError;
         /// <summary>
         /// Records and logs a combined error in LastError; Stop runs on the handler thread only
-        /// after the subscriber returns, and only when a subscriber is attached.
+        /// after the subscriber returns, and only when a subscriber is attached. A failed file
+        /// never completes, so _queueEmptyEvent is set here to end the wait of Start(true).
         /// </summary>
         void DoDownloadError(FileDownloaderEventArgs args)
         {
             LastError = new Exception(string.Format("FileDownloader::DownloadError - Exception={0} FileUrl={1}, Destination={2}, BytesCompleted={3}, TotalSize={4}, TotalBytesWritten{5}",
                 args.Message, args.FileUrl, args.DestinationFileName,args.BytesCompleted, args.TotalSize, args.TotalBytesWritten));
             LoggingController.LogError(LastError, "");
+
+            _queueEmptyEvent.Set();
 
             if (OnDownloadError != null)
             {
@@ -536,20 +543,19 @@ namespace Telvovo.Core.Downloads
                 ServicePointManager.DefaultConnectionLimit = _numDownloadThreads;
                 LastError = null;
 
+                // reset stop, before the dispatcher starts, so a Stop right after Start is not undone
+                _exitEvent.Reset();
+
+
+                // The event is reset before _terminated is cleared, so a stale signal from an
+                // earlier Stop doesn't end the new loop at once.
+                _terminateEvent.Reset();
+                _terminated = false;
+
                 new Thread(new ThreadStart(delegate()
                 {
                     // WaitAny wakes the loop either for another job or for termination.
                     WaitHandle[] handles = new WaitHandle[] { _newJobEvent, _terminateEvent };
-
-
-                    // reset stop
-                    _exitEvent.Reset();
-
-
-                    // The event is reset before _terminated is cleared, so a stale signal from an
-                    // earlier Stop doesn't end the new loop at once.
-                    _terminateEvent.Reset();
-                    _terminated = false;
 
                     // create the worker threads
                     for (int i = 0; i < _numDownloadThreads; i++)
@@ -673,7 +679,8 @@ namespace Telvovo.Core.Downloads
         }
 
         /// <summary>
-        /// Only clears _pauseEvent; nothing else in this class changes.
+        /// Only clears _pauseEvent, which holds the workers before their next chunk; chunks
+        /// already being fetched are finished.
         /// </summary>
         public void Pause()
         {
@@ -703,7 +710,13 @@ namespace Telvovo.Core.Downloads
                     _exitEvent.WaitOne();
                 }
 
-                foreach (FileDownload jobFile in _files.Values)
+                // A copy, taken under the lock, since a writer callback may remove a file meanwhile.
+                List<FileDownload> files;
+                lock (_files)
+                {
+                    files = _files.Values.ToList();
+                }
+                foreach (FileDownload jobFile in files)
                 {
                     jobFile.Writer.Terminate();
 
@@ -921,8 +934,21 @@ namespace Telvovo.Core.Downloads
             };
 
             // The file is registered before its job is queued, so progress callbacks for its
-            // chunks can always find it.
-            _files.Add(destFile, jobFile);
+            // chunks can always find it; under the lock the callbacks hold. A destination still
+            // listed is refused, and the writer just made for it is closed again.
+            try
+            {
+                lock (_files)
+                {
+                    _files.Add(destFile, jobFile);
+                }
+            }
+            catch
+            {
+                if (jobFile.Writer != null)
+                    jobFile.Writer.Terminate();
+                throw;
+            }
             TotalDownloadSize += length;
             // Adding the job, waking the dispatcher and clearing the queue-empty flag happen under
             // one lock, in step with the reset in GetNextJob.
@@ -1014,6 +1040,7 @@ namespace Telvovo.Core.Downloads
             try
             {
 
+                lock (_files)
                 if (_files.ContainsKey(args.FileName))
                 {
                     FileDownload fileDL = _files[args.FileName];

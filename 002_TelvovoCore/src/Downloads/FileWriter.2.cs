@@ -4,8 +4,8 @@
  * starts the worker through Run. Write adds a chunk to a locked queue and signals _newJobEvent;
  * the worker takes chunks in order, seeks, writes and raises progress events. A chunk that fails
  * is requeued up to MAX_RETRIES times, after which an error event fires and the worker stops.
- * Terminate and CompleteFile signal the worker and block until it has closed the stream, and the
- * cache map when owned; CompleteFile then sets the file times.
+ * Terminate and CompleteFile signal the worker and block until it has written the chunks already
+ * queued and closed the stream, and the cache map when owned; CompleteFile then sets the file times.
  */
 using System;
 using System.Collections.Generic;
@@ -31,8 +31,8 @@ namespace Telvovo.Core.Downloads
         /// </summary>
         private ManualResetEvent _terminateEvent = new ManualResetEvent(false);
         /// <summary>
-        /// Signaled only after the worker has closed the stream and, if owned, the cache map;
-        /// Terminate blocks on it.
+        /// Signaled only after the worker has closed the stream and, if owned, the cache map, or
+        /// has failed to; Terminate blocks on it.
         /// </summary>
         private ManualResetEvent _exitEvent = new ManualResetEvent(false);
         
@@ -146,7 +146,7 @@ namespace Telvovo.Core.Downloads
             _ownCacheMap = ownCacheMap;
 
             string path = Path.GetDirectoryName(fileName);
-            if (!Directory.Exists(path))
+            if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
             }
@@ -156,7 +156,16 @@ namespace Telvovo.Core.Downloads
                 _stream = new FileStream(fileName, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
                 if (fileSize > 0)
                 {
-                    _stream.SetLength(fileSize);
+                    try
+                    {
+                        _stream.SetLength(fileSize);
+                    }
+                    catch
+                    {
+                        // No writer is made, so nothing else would close the file.
+                        _stream.Close();
+                        throw;
+                    }
                 }
             }
             else
@@ -195,10 +204,17 @@ namespace Telvovo.Core.Downloads
         /// <summary>
         /// Each pass takes at most one chunk and then waits on either event. _newJobEvent stays set
         /// until a pass finds the queue empty, so a backlog of 3 chunks drains in 3 passes plus one
-        /// more that resets the event and blocks.
+        /// more that resets the event and blocks. A termination request ends the loop once the
+        /// queue is empty, so chunks handed over before it are still written. The state is set
+        /// before the worker starts, so a Write or Terminate that comes first is not undone by it.
         /// </summary>
         public void Run()
         {
+            _exitEvent.Reset();
+            _terminateEvent.Reset();
+
+            _terminated = false;
+            _running = true;
             Thread th = new Thread(
                 delegate()
                 {
@@ -206,12 +222,7 @@ namespace Telvovo.Core.Downloads
                     {
                         WaitHandle[] events = new WaitHandle[] { _newJobEvent, _terminateEvent };
 
-                        _exitEvent.Reset();
-                        _terminateEvent.Reset();
-
-                        _terminated = false;
-                        _running = true;
-                        while (!_terminated)
+                        while (!_terminated || _jobs.Count > 0)
                         {
                             try
                             {
@@ -264,6 +275,10 @@ namespace Telvovo.Core.Downloads
 
                                             // Stopping here leaves any chunks still in the queue
                                             // unwritten.
+                                            lock (_jobs)
+                                            {
+                                                _jobs.Clear();
+                                            }
                                             _terminated = true;
                                             _terminateEvent.Set();
                                         }
@@ -283,8 +298,7 @@ namespace Telvovo.Core.Downloads
                             }
                         }
 
-                        // Reached once the loop sees _terminated; chunks still queued at that
-                        // point are not written.
+                        // Reached once the loop sees _terminated and an empty queue.
                         _stream.Close();
 
                         // Cleared before _exitEvent is set, so once Terminate returns, any further
@@ -295,12 +309,15 @@ namespace Telvovo.Core.Downloads
                         {
                             _cacheMap.Close();
                         }
-
-                        _exitEvent.Set();
                     }
                     catch (Exception e)
                     {
                         LoggingController.LogError(e);
+                    }
+                    finally
+                    {
+                        // Set even when closing failed, so Terminate does not wait forever.
+                        _exitEvent.Set();
                     }
                 }
             );

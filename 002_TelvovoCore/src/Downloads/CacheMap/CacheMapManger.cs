@@ -80,7 +80,7 @@ namespace Telvovo.Core.Downloads.CacheMap
                 {
                     //check directory
                     string dir = Path.GetDirectoryName(fileName);
-                    if (!Directory.Exists(dir))
+                    if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     {
                         Directory.CreateDirectory(dir);
                     }
@@ -92,9 +92,10 @@ namespace Telvovo.Core.Downloads.CacheMap
                     FileName = fileName;
                     // The length is set before the mapping is created because the mapping takes
                     // its extent from the file, and bytes added by extending the file read as
-                    // zero.
+                    // zero. The mapping has no name: a name is global, so maps of the same name in
+                    // other folders would share one mapping.
                     _mapStream.SetLength(_totalBlocks);
-                    _memoryMap = MemoryMappedFile.CreateFromFile(_mapStream, Path.GetFileNameWithoutExtension(fileName),
+                    _memoryMap = MemoryMappedFile.CreateFromFile(_mapStream, null,
                                                                     _totalBlocks, MemoryMappedFileAccess.ReadWrite);
                     _view = _memoryMap.CreateViewAccessor();
                 }
@@ -300,7 +301,8 @@ namespace Telvovo.Core.Downloads.CacheMap
             _mapSize = size;
             _viewAccess = access;
             // Sizes of zero make the mapping as large as the file is at this moment, so the file
-            // must already have its final length. The mapping is created under the given name.
+            // must already have its final length. The mapping is created under the given name, or
+            // unnamed when it is null.
             _mapHandle = Kernel32.CreateFileMapping(fs.Handle, IntPtr.Zero, protection, 0, 0, name);
         }
 
@@ -311,15 +313,12 @@ namespace Telvovo.Core.Downloads.CacheMap
                 view.Dispose();
             }
 
+            // Only the mapping handle is closed here: the file handle belongs to the FileStream,
+            // which closes it.
             if(_mapHandle != IntPtr.Zero)
             {
                 Kernel32.CloseHandle(_mapHandle);
                 _mapHandle = IntPtr.Zero;
-            }
-
-            if (_fileHandle != IntPtr.Zero)
-            {
-                Kernel32.CloseHandle(_fileHandle);
             }
         }
 
@@ -370,10 +369,13 @@ namespace Telvovo.Core.Downloads.CacheMap
 
         protected virtual void Dispose(bool disposing)
         {
-            if (_baseAddress != IntPtr.Zero)
+            lock (this)
             {
-                Kernel32.UnmapViewOfFile(_baseAddress);
-                _baseAddress = IntPtr.Zero;
+                if (_baseAddress != IntPtr.Zero)
+                {
+                    Kernel32.UnmapViewOfFile(_baseAddress);
+                    _baseAddress = IntPtr.Zero;
+                }
             }
         }
 
@@ -391,13 +393,17 @@ namespace Telvovo.Core.Downloads.CacheMap
         /// <summary>
         /// Copies bytes one at a time to the view's base address plus startOffset. An exception
         /// stops the copy, is kept as text and gives false, and the bytes written before it stay
-        /// written.
+        /// written. A view that failed to map or is already unmapped has no address, which also
+        /// gives false; the lock keeps Dispose from unmapping the view during a copy.
         /// </summary>
         public bool Write(int startOffset, byte[] data)
         {
             bool ret = true;
+            lock (this)
             try
             {
+                if (_baseAddress == IntPtr.Zero)
+                    throw new InvalidOperationException("View not mapped");
                 Int64 address = _baseAddress.ToInt64() + startOffset;
                 for (int i = 0; i < data.Length; i++)
                 {
@@ -414,15 +420,18 @@ namespace Telvovo.Core.Downloads.CacheMap
         }
 
         /// <summary>
-        /// The buffer is allocated before any read, so on failure the caller still gets a
-        /// full-length array whose bytes from the failing one onward stay zero.
+        /// The buffer is allocated before any read, so on failure, as with an unmapped view, the
+        /// caller still gets a full-length array whose bytes from the failing one onward stay zero.
         /// </summary>
         public bool Read(int startOffset, int length, out byte[] data)
         {
             bool ret = true;
             data = new byte[length];
+            lock (this)
             try
             {
+                if (_baseAddress == IntPtr.Zero)
+                    throw new InvalidOperationException("View not mapped");
                 Int64 address = _baseAddress.ToInt64() + startOffset;
                 for (int i = 0; i < length; i++)
                 {
