@@ -1,6 +1,8 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Telvovo.Core;
 using Telvovo.Core.Coms.TCP;
@@ -184,6 +186,24 @@ class LauncherHost
         }
 
         /// <summary>
+        /// A page whose handler fails on every call (its script not ready): the answer to a command is
+        /// lost, but the failure is not reported to that handler again and again without end.
+        /// </summary>
+        [Fact]
+        public void ScriptHandlerThatAlwaysFailsIsNotCalledWithoutEnd()
+        {
+            var bridge = new ScriptablePlayer(null);
+            int calls = 0;
+            bridge.OnScriptInvoked += (s, e) => { Interlocked.Increment(ref calls); throw new InvalidOperationException("page not ready"); };
+
+            bridge.sendCommand(MessageSerializer.JsonSerialise(new JSMessage { Command = "DebugMessage", Params = new NameValueCollection { { "message", "hello" } } }));
+
+            Assert.True(CoreTestSupport.WaitUntil(() => calls > 0, 10000), "no answer");
+            Thread.Sleep(1000);
+            Assert.Equal(1, calls);
+        }
+
+        /// <summary>
         /// Requests that build no player, so the listener runs in the test process.
         /// </summary>
         [Fact]
@@ -207,6 +227,22 @@ class LauncherHost
                 var parseError = new PlayerMessage(Guid.NewGuid().ToString("N"), raw);
                 Assert.True(parseError.HasError);
                 Assert.Equal("Partner ID required", parseError.LastError);
+
+                // The same message in two writes half a second apart, with a character of two bytes
+                // (UTF-8, the default encoding here) in a header that the reply carries back: read whole.
+                string noted = noPartner.Replace("</Headers>", "<Item><Name>note</Name><Value>Café</Value></Item></Headers>");
+                int half = noted.Length / 2;
+                using (var client = TCPMessageController.ConnectToListener(5000))
+                {
+                    Assert.NotNull(client);
+                    byte[] first = Encoding.Default.GetBytes(noted.Substring(0, half));
+                    client.GetStream().Write(first, 0, first.Length);
+                    Thread.Sleep(500);
+                    raw = TCPCommunicationsChannel.SendClientMessage(client, noted.Substring(half), true);
+                }
+                var whole = new PlayerMessage(Guid.NewGuid().ToString("N"), raw);
+                Assert.Equal("Partner ID required", whole.LastError);
+                Assert.Equal("Café", whole.Headers["note"]);
 
                 // A partner header that names no partner is refused when the listener looks up the player.
                 var emptyPartner = new PlayerMessage(Guid.NewGuid().ToString("N")) { PartnerID = "", PartnerHost = Host, Command = PlayerCommand.Initialize };

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using Telvovo.Core;
 using Telvovo.Core.Player;
 using Xunit;
@@ -64,6 +66,42 @@ namespace Telvovo.Tests
             PlayerMessage initialize = PlayerMessage.CreateMessageFromCommandLine("demo", "games.demo.example", new[] { "Launcher.exe" });
             Assert.Equal(MessageType.Internal, initialize.MessageType);
             Assert.Equal(PlayerCommand.Initialize, initialize.Command);
+        }
+
+        /// <summary>
+        /// Text outside ASCII survives a message's XML and its JSON parameters whatever the machine's
+        /// default encoding: a probe turns such messages into text and back under the C locale, where
+        /// Mono's default encoding is ASCII.
+        /// </summary>
+        [Fact]
+        public void NonAsciiTextSurvivesTheWireFormatUnderAnyLocale()
+        {
+            string dir = CoreTestSupport.NewTempDirectory();
+            try
+            {
+                string exe = CoreTestSupport.CompileProgram(dir, "EncodingProbe", @"
+using System;
+using Telvovo.Core.Player;
+
+class EncodingProbe
+{
+    static void Main()
+    {
+        var sent = new PlayerMessage(""a"") { MessageType = MessageType.Internal, Command = PlayerCommand.Initialize, PartnerID = ""démo"", PartnerHost = ""games.demo.example"" };
+        Console.WriteLine(new PlayerMessage(""a"", sent.ToString()).PartnerID == ""démo"");
+        var command = PlayerMessage.CreateMessageFromCommandLine(""demo"", ""games.demo.example"", new[] { ""Launcher.exe"", ""command"", ""GetGame"", ""productid"", ""café"" });
+        Console.WriteLine(new PlayerMessage(""b"", command.ToString()).RequestParams[""productid""] == ""café"");
+    }
+}");
+                var environment = new Dictionary<string, string> { { "LC_ALL", "C" }, { "MONO_PATH", Path.GetDirectoryName(typeof(Partner).Assembly.Location) } };
+                string output;
+                Assert.True(0 == Processes.RunMono(exe, "", dir, environment, TimeSpan.FromSeconds(60), out output), output);
+                Assert.Equal(new[] { "True", "True" }, output.Trim().Split('\n'));
+            }
+            finally
+            {
+                CoreTestSupport.DeleteDirectory(dir);
+            }
         }
 
         [Fact]

@@ -24,8 +24,8 @@ namespace Telvovo.Core.Messages
         public static T XmlDeserialise<T>(string xml)
         {
             DataContractSerializer dc = new DataContractSerializer(typeof(T));
-            T result = Activator.CreateInstance<T>();
-            using (MemoryStream ms = new MemoryStream(Encoding.Default.GetBytes(xml)))
+            T result = default(T);
+            using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(xml)))
             {
                 result = (T) dc.ReadObject(ms);
             }
@@ -37,7 +37,7 @@ namespace Telvovo.Core.Messages
             using (MemoryStream ms = new MemoryStream())
             {
                 dc.WriteObject(ms, obj);
-                return Encoding.Default.GetString(ms.ToArray());
+                return Encoding.UTF8.GetString(ms.ToArray());
             }            
         }
 
@@ -46,8 +46,8 @@ namespace Telvovo.Core.Messages
         {
             var ser = new DataContractJsonSerializer(typeof(T));
 
-            T result = Activator.CreateInstance<T>();
-            using (MemoryStream ms = new MemoryStream(Encoding.Default.GetBytes(json)))
+            T result = default(T);
+            using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(json)))
             {
                 result = (T)ser.ReadObject(ms);
             }

@@ -421,6 +421,12 @@ namespace Telvovo.Core.Messages
 
 
                 }
+                catch
+                {
+                    // A refused connection leaves nothing to hand back, so its socket is closed.
+                    connectingClient.Close();
+                    throw;
+                }
                 finally
                 {
                     wh.Close();

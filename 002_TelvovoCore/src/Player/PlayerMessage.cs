@@ -138,7 +138,7 @@ namespace Telvovo.Core.Player
                         }
                         catch (Exception ex)
                         {
-                            var newEx = new Exception(string.Format("Error parsing JSON! RawRequest = {0}, JSON = {1}", rawRequest, message.Body.InnerText),ex);
+                            var newEx = new Exception(string.Format("Error parsing JSON! RawRequest = {0}, JSON = {1}", rawRequest, message.Body == null ? null : message.Body.InnerText),ex);
                             LoggingController.LogError(newEx);
                             throw new InvalidDataException("Unable to read request parameters");
                         }
@@ -298,7 +298,9 @@ namespace Telvovo.Core.Player
 
             if(args.Length > 1)
             {
-                for (int i = 1; i < args.Length; i++)
+                // Each key takes the argument after it as its value, so a last argument, which has
+                // none, is not read as a key.
+                for (int i = 1; i < args.Length - 1; i++)
                 {
                     switch (args[i])
                     {

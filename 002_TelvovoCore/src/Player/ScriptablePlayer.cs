@@ -147,7 +147,12 @@ namespace Telvovo.Core.Player
                     }
                     catch (Exception ex)
                     {
-                        this.HandleException(methodName, ex);
+                        // Errors are reported through JSEventHandler, so a failure of that handler
+                        // itself is only logged; reporting it there would fail again, without end.
+                        if (methodName == JSEventHandler)
+                            LoggingController.LogError(ex);
+                        else
+                            this.HandleException(methodName, ex);
                     }
                 });
             scriptInvoker.Start();

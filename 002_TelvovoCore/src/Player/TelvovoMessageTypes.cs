@@ -41,7 +41,7 @@ namespace Telvovo.Core.Player
 		}
 	}
 
-	[DataContract]
+	[DataContract(Namespace = "")]
 	public class JSMessage
 	{
 		[DataMember(Order = 0)]

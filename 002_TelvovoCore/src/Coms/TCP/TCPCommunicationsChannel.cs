@@ -150,19 +150,20 @@ namespace Telvovo.Core.Coms.TCP
                 NetworkStream clientStream = tcpClient.GetStream();
                 Encoding enc = Encoding.Default;
                 int minLength = MESSAGE_END_TAG.Length;
+                // Kept across passes, since a message may arrive in several reads.
+                List<byte> retPacket = new List<byte>();
 
                 DoOnConnectionOpened(new CommMessage(String.Empty));
 
                 while (!_terminate)
                 {
                     int count = 0;
-                    string retPacket = String.Empty;
                     try
                     {
-                        // Reads one byte at a time, turns each byte into a char, and keeps reading
-                        // while the stream reports more data. For example, receiving "ping__END__"
-                        // dispatches "ping" as soon as the last tag byte arrives; several messages
-                        // in one burst are each dispatched as their tags complete.
+                        // Reads one byte at a time and keeps reading while the stream reports more
+                        // data. For example, receiving "ping__END__" dispatches "ping" as soon as
+                        // the last tag byte arrives; several messages in one burst are each
+                        // dispatched as their tags complete.
                         do
                         {
                             // ReadByte blocks until a byte arrives, so a silent client keeps this
@@ -170,20 +171,15 @@ namespace Telvovo.Core.Coms.TCP
                             int byteRead = clientStream.ReadByte();
                             if (byteRead != -1)
                             {
-                                retPacket += (char)byteRead;
+                                retPacket.Add((byte)byteRead);
                                 //end the loop if the data recieved from client is ending with MESSAGE_END_TAG
-                                if (retPacket.Length >= MESSAGE_END_TAG.Length)
+                                string message = CompleteMessage(retPacket, enc);
+                                if (message != null)
                                 {
-                                    string endData = retPacket.Substring(retPacket.Length - MESSAGE_END_TAG.Length, MESSAGE_END_TAG.Length);
-                                    if (endData == MESSAGE_END_TAG)
-                                    {
-                                        //remove MESSAGE_END_TAG from the packet
-                                        retPacket = retPacket.Substring(0, retPacket.Length - MESSAGE_END_TAG.Length);
-                                        LoggingController.Log("Message received: " + retPacket);
-                                        //send data and reset retpacket
-                                        MessageReceived(tcpClient, retPacket.Trim());
-                                        retPacket = string.Empty;
-                                    }
+                                    LoggingController.Log("Message received: " + message);
+                                    //send data and reset retpacket
+                                    MessageReceived(tcpClient, message.Trim());
+                                    retPacket.Clear();
                                 }
 
                                 count++;
@@ -211,6 +207,19 @@ namespace Telvovo.Core.Coms.TCP
             // Runs whether the loop ended normally or by exception, so a finished client is taken
             // off the list.
             RemoveClient(tcpClient);
+        }
+
+        /// <summary>
+        /// The text of a message whose bytes end with MESSAGE_END_TAG, without the tag, or null while
+        /// the tag has not arrived. The bytes are decoded together in the sender's encoding, so a
+        /// character of several bytes stays one character.
+        /// </summary>
+        private static string CompleteMessage(List<byte> packet, Encoding enc)
+        {
+            int tagLength = enc.GetByteCount(MESSAGE_END_TAG);
+            if (packet.Count < tagLength || enc.GetString(packet.GetRange(packet.Count - tagLength, tagLength).ToArray()) != MESSAGE_END_TAG)
+                return null;
+            return enc.GetString(packet.ToArray(), 0, packet.Count - tagLength);
         }
 
         private void RemoveClient(TcpClient client)
@@ -259,12 +268,14 @@ namespace Telvovo.Core.Coms.TCP
                                 client.Close();
                             else
                             {
-                                //handle client communcations
-                                new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(ClientCommunicationsHandler)).Start(client);
+                                // Listed before its handler starts, so a client that leaves at
+                                // once is still taken off the list.
                                 lock (_connectedClients)
                                 {
                                     _connectedClients.Add(client);
                                 }
+                                //handle client communcations
+                                new System.Threading.Thread(new System.Threading.ParameterizedThreadStart(ClientCommunicationsHandler)).Start(client);
                             }
                         }
                     }
@@ -389,9 +400,9 @@ namespace Telvovo.Core.Coms.TCP
 
         /// <summary>
         /// Writes the trimmed message plus the end tag in the default encoding. When
-        /// waitForResponse is set, it reads until the tag arrives or no more data is available and
-        /// returns the text without the tag; otherwise it returns null. Errors are logged, and the
-        /// method then returns null.
+        /// waitForResponse is set, it reads until the tag arrives or the connection ends, however
+        /// many reads that takes, and returns the text without the tag; otherwise it returns null.
+        /// Errors are logged, and the method then returns null.
         /// </summary>
         public static string SendClientMessage(TcpClient client, string message, bool waitForResponse)
         {
@@ -410,28 +421,18 @@ namespace Telvovo.Core.Coms.TCP
 
                     if (waitForResponse)
                     {
-                        message = string.Empty;
-                        do
+                        List<byte> packet = new List<byte>();
+                        int byteRead;
+                        while (response == null && (byteRead = stream.ReadByte()) != -1)
                         {
-                            int byteRead = stream.ReadByte();
-                            if (byteRead != -1)
+                            packet.Add((byte)byteRead);
+                            message = CompleteMessage(packet, enc);
+                            if (message != null)
                             {
-                                message += (char)byteRead;
-                                if (message.Length >= MESSAGE_END_TAG.Length)
-                                {
-                                    string endData = message.Substring(message.Length - MESSAGE_END_TAG.Length, MESSAGE_END_TAG.Length);
-                                    if (endData == MESSAGE_END_TAG)
-                                    {
-                                        //remove MESSAGE_END_TAG from the packet
-                                        message = message.Substring(0, message.Length - MESSAGE_END_TAG.Length);
-                                        LoggingController.Log("Message received: " + message);
-                                        response = message;
-                                        break;
-                                    }
-                                }
-							}
+                                LoggingController.Log("Message received: " + message);
+                                response = message;
+                            }
                         }
-                        while (stream.DataAvailable);
                     }
                 }
             }
@@ -472,7 +473,12 @@ namespace Telvovo.Core.Coms.TCP
         /// </summary>
         public void SendMessage(CommMessage msg)
         {
-            if (_activeRequests.ContainsKey(msg.MsgID))
+            bool isRequest;
+            lock (_activeRequests)
+            {
+                isRequest = _activeRequests.ContainsKey(msg.MsgID);
+            }
+            if (isRequest)
             {
                 TcpClient client = null;
                 lock (_activeRequests)
@@ -486,11 +492,12 @@ namespace Telvovo.Core.Coms.TCP
                 if (client != null && client.Connected)
                 {
                     SendClientMessage(client, msg.ToString(), false);
+                }
 
-                    lock (_activeRequests)
-                    {
-                        _activeRequests.Remove(msg.MsgID);
-                    }
+                // Removed even when the client has gone, so the table does not keep its entry.
+                lock (_activeRequests)
+                {
+                    _activeRequests.Remove(msg.MsgID);
                 }
             }
             else if (msg.MsgID == CommMessage.EVENT_MSG_ID)
