@@ -123,25 +123,27 @@ namespace Telvovo.Core
             var dictionaryConsts = constants.ToDictionary(v => v.Name, v => v.Value);
             foreach(var pair in dictionaryConsts)
             {
-                if (!_installerConstants.ContainsKey(pair.Key))
+                // The reserved words keep their values; a config's own constants replace those an
+                // earlier config in this process set.
+                if (!Constants.SystemReservedWords.ContainsKey(pair.Key) && pair.Key != "%LAUNCHERNAME%" && pair.Key != "%INSTALLERNAME%")
                 {
                     if (pair.Key == "%CORE%")
                     {
                         var expanded = Constants.ApplyReservedWords(pair.Value);
                         if (!System.IO.Path.IsPathRooted(expanded))
                         {
-                            InstallDirectory = System.IO.Path.Combine( Constants.CommonFilesDirectory, pair.Value);
+                            InstallDirectory = System.IO.Path.Combine( Constants.CommonFilesDirectory, expanded);
                         }
                         else
                         {
                             InstallDirectory = expanded;
                         }
-                        _installerConstants.Add(pair.Key, InstallDirectory);
+                        _installerConstants[pair.Key] = InstallDirectory;
                         InstallDirectoryRelative = RemoveSystemReservedWords(pair.Value);
                     }
                     else
                     {
-                        _installerConstants.Add(pair.Key, pair.Value);
+                        _installerConstants[pair.Key] = pair.Value;
                     }
                 }
             }

@@ -30,7 +30,9 @@ namespace Telvovo.Core
             }
             catch (Exception ex)
             {
-                not.Title = ex.Message;
+                // An incomplete notification is left out rather than shown with the error as its title.
+                Diagnostics.LoggingController.LogError(ex);
+                not = null;
             }
 
             return not;
@@ -41,7 +43,9 @@ namespace Telvovo.Core
             List<Notification> notifications = new List<Notification>();
             doc.Descendants("Notification").ToList().ForEach(n =>
                 {
-                    notifications.Add(Load(n));
+                    Notification notification = Load(n);
+                    if (notification != null)
+                        notifications.Add(notification);
                 });
 
             return notifications;

@@ -321,6 +321,7 @@ namespace Telvovo.Core
                                 InstallSettings.UseAddRemovePrograms = true;
                             }
 
+                            _intialized = true;
                             DoOnPartnerInitialized();
                         }
                     }

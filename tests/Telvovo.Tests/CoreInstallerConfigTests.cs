@@ -76,6 +76,16 @@ namespace Telvovo.Tests
                 Assert.Equal(new[] { 41000 }, installer.Ports);
                 Assert.Equal(new[] { 40000, 40001 }, config.FirewallExceptions["Game.exe"].Ports);
 
+                // A second config read in the same process, as after a later fetch, gets its own
+                // install directory and constants.
+                File.WriteAllText(Path.Combine(dir, "second.xml"),
+                    "<InstallerConfig><InstallConstants><Core>Telvovo/CoreTests2</Core><CoreTestsSite>http://files2.core-tests.example</CoreTestsSite></InstallConstants>" +
+                    "<Files><File Source=\"%CORETESTSSITE%/Game.exe\" Destination=\"%CORE%/Game.exe\" /></Files></InstallerConfig>");
+                InstallerConfig second = new InstallerConfig(Security, Path.Combine(dir, "second.xml"));
+                string secondCore = Path.Combine(Constants.CommonFilesDirectory, "Telvovo/CoreTests2");
+                Assert.Equal(secondCore, second.InstallDirectory);
+                Assert.Equal(new[] { "http://files2.core-tests.example/Game.exe", secondCore + "/Game.exe" }, new[] { second.InstallFiles[0].SourceUrl, second.InstallFiles[0].Destination });
+
                 // A rooted %CORE% is taken as it is; the window size defaults to 640x480.
                 InstallerConfig rooted = Parse(dir, "rooted.xml",
                     "<InstallerConfig><InstallConstants><CORE>%LOCALAPPDATA%/Telvovo/CoreTests</CORE></InstallConstants></InstallerConfig>");

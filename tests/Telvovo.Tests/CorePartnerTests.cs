@@ -101,6 +101,8 @@ namespace Telvovo.Tests
                     "</PartnerInstallSettings><Notifications>" +
                     "<Notification Language=\"en\" NotificationType=\"oncachecomplete\"><Title>Ready</Title><Message>Play now</Message></Notification>" +
                     "</Notifications></Partner>");
+                int initialized = 0;
+                partner.OnPartnerInitialized += (s, e) => System.Threading.Interlocked.Increment(ref initialized);
                 partner.InitializePartnerSettings();
 
                 PartnerInstallationSettings settings = partner.InstallSettings;
@@ -115,6 +117,13 @@ namespace Telvovo.Tests
                 Notification notification = Assert.Single(partner.Notifications);
                 Assert.Equal(new[] { "Ready", "Play now", "en" }, new[] { notification.Title, notification.Message, notification.Language });
                 Assert.Equal(Notification.NotificationType.OnCacheComplete, notification.Type);
+
+                // Loaded once: a later call keeps the settings and raises no second initialized event.
+                partner.InitializePartnerSettings();
+                Assert.Same(settings, partner.InstallSettings);
+                Assert.True(CoreTestSupport.WaitUntil(() => initialized > 0, 10000));
+                System.Threading.Thread.Sleep(500);
+                Assert.Equal(1, initialized);
 
                 // A Partner.xml without install settings gives the defaults.
                 Directory.CreateDirectory(plainRoot);

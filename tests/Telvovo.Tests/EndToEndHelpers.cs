@@ -335,7 +335,7 @@ namespace Telvovo.Tests
     /// For tests that call the installer's classes in this process: a temp folder, a partner server
     /// on a temp site copy, the stand-ins' state kept in the temp folder (STANDIN_STATE, restored at
     /// the end), and the process-wide reserved words reset to the system's, as a fresh installer
-    /// process has them (InstallerConfig only sets InstallDirectory when %CORE% is not there yet).
+    /// process has them.
     /// </summary>
     sealed class InProcessInstall : IDisposable
     {

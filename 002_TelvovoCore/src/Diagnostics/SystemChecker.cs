@@ -43,7 +43,10 @@ namespace Telvovo.Core.Diagnostics
 
         private static ComputerInfo _ComputerInfo = new ComputerInfo();
 
-        private static Dictionary<string, Int32> _diskSpace = new Dictionary<string, Int32>();
+        /// <summary>
+        /// Drive roots compare without case, as Windows names them; every use is under its lock.
+        /// </summary>
+        private static Dictionary<string, Int32> _diskSpace = new Dictionary<string, Int32>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Rebuilds the cache from scratch, and only ready fixed drives get an entry, so a path on
@@ -66,28 +69,25 @@ namespace Telvovo.Core.Diagnostics
         {
             string rootDir = Path.GetPathRoot(path);
 
-            if (!_diskSpace.ContainsKey(rootDir))
+            // The lookup, a rebuild and the read all happen under the lock, so no caller reads the
+            // cache while another clears or fills it.
+            lock (_diskSpace)
             {
-                lock (_diskSpace)
+                if (!_diskSpace.ContainsKey(rootDir))
                 {
-                    // Checked again inside the lock so a caller that waited for the lock doesn't
-                    // rebuild a cache another caller has just filled.
-                    if (!_diskSpace.ContainsKey(rootDir))
-                    {
-                        CacheDriveInfo();
-                    }
+                    CacheDriveInfo();
                 }
-            }
-            // GetPathRoot of C:\Games\X gives C:\, the same form as DriveInfo.Name. A root that
-            // still has no entry after a rebuild, such as the empty root of a relative path, ends
-            // in an exception rather than a zero.
-            if (!_diskSpace.ContainsKey(rootDir))
-            {
-                Exception ex_DirectoryNotFound = new InvalidOperationException("Error getting free drive space for " + path);
-                throw ex_DirectoryNotFound;
-            }            
+                // GetPathRoot of C:\Games\X gives C:\, the same form as DriveInfo.Name. A root that
+                // still has no entry after a rebuild, such as the empty root of a relative path, ends
+                // in an exception rather than a zero.
+                if (!_diskSpace.ContainsKey(rootDir))
+                {
+                    Exception ex_DirectoryNotFound = new InvalidOperationException("Error getting free drive space for " + path);
+                    throw ex_DirectoryNotFound;
+                }            
 
-            return _diskSpace[rootDir];
+                return _diskSpace[rootDir];
+            }
         }
 
         private static SystemCheckResults CheckSystem(Game game, string installPath)
@@ -118,7 +118,10 @@ namespace Telvovo.Core.Diagnostics
         public static SystemCheckResults CheckSystemForInstall(Game game, string installPath)
         {
             //clear cached drive info
-            _diskSpace.Clear(); ;
+            lock (_diskSpace)
+            {
+                _diskSpace.Clear();
+            }
 
             return CheckSystem(game, installPath);
         }

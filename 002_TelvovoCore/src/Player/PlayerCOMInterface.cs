@@ -73,20 +73,32 @@ namespace Telvovo.Core.Player
 			_partner = partner;
 
 			// The constructor blocks on this event until the thread has created the queue and
-			// attached every handler, so no method can reach a null _queue.
+			// attached every handler, so no method can reach a null _queue. A failure to create the
+			// queue, e.g. when the player is not registered, is handed back for the constructor to
+			// throw; left unhandled on the thread it would end the process.
 			ManualResetEvent ready = new ManualResetEvent(false);
+			Exception failure = null;
 
 			_playerThread = new Thread(new ThreadStart(() =>
 			{
-				_queue = new CylaRix.GameStreamQueueClass();
-				_queue.OnCacheComplete += new CylaRix.IGameStreamQueueEvents_OnCacheCompleteEventHandler(_queue_OnCacheComplete);
-				_queue.OnDownloadProgress += new CylaRix.IGameStreamQueueEvents_OnDownloadProgressEventHandler(_queue_OnDownloadProgress);
-				_queue.OnGameEnded += new CylaRix.IGameStreamQueueEvents_OnGameEndedEventHandler(_queue_OnGameEnded);
-				_queue.OnGameSessionViolation += new CylaRix.IGameStreamQueueEvents_OnGameSessionViolationEventHandler(_queue_OnGameSessionViolation);
-				_queue.OnGameStarted += new CylaRix.IGameStreamQueueEvents_OnGameStartedEventHandler(_queue_OnGameStarted);
-				_queue.OnGameUpdate += new CylaRix.IGameStreamQueueEvents_OnGameUpdateEventHandler(_queue_OnGameUpdate);
-				_queue.OnInstallComplete += new CylaRix.IGameStreamQueueEvents_OnInstallCompleteEventHandler(_queue_OnInstallComplete);
-				_queue.OnPreCacheComplete += new CylaRix.IGameStreamQueueEvents_OnPreCacheCompleteEventHandler(_queue_OnPreCacheComplete);
+				try
+				{
+					_queue = new CylaRix.GameStreamQueueClass();
+					_queue.OnCacheComplete += new CylaRix.IGameStreamQueueEvents_OnCacheCompleteEventHandler(_queue_OnCacheComplete);
+					_queue.OnDownloadProgress += new CylaRix.IGameStreamQueueEvents_OnDownloadProgressEventHandler(_queue_OnDownloadProgress);
+					_queue.OnGameEnded += new CylaRix.IGameStreamQueueEvents_OnGameEndedEventHandler(_queue_OnGameEnded);
+					_queue.OnGameSessionViolation += new CylaRix.IGameStreamQueueEvents_OnGameSessionViolationEventHandler(_queue_OnGameSessionViolation);
+					_queue.OnGameStarted += new CylaRix.IGameStreamQueueEvents_OnGameStartedEventHandler(_queue_OnGameStarted);
+					_queue.OnGameUpdate += new CylaRix.IGameStreamQueueEvents_OnGameUpdateEventHandler(_queue_OnGameUpdate);
+					_queue.OnInstallComplete += new CylaRix.IGameStreamQueueEvents_OnInstallCompleteEventHandler(_queue_OnInstallComplete);
+					_queue.OnPreCacheComplete += new CylaRix.IGameStreamQueueEvents_OnPreCacheCompleteEventHandler(_queue_OnPreCacheComplete);
+				}
+				catch (Exception ex)
+				{
+					failure = ex;
+					ready.Set();
+					return;
+				}
 
 				// The thread owns the Dispatcher that every call below goes through and serves it
 				// until Dispose shuts it down.
@@ -102,6 +114,9 @@ namespace Telvovo.Core.Player
 			_playerThread.Start();
 
 			ready.WaitOne();
+			ready.Close();
+			if (failure != null)
+				throw new ApplicationException("Unable to create the player: " + failure.Message, failure);
 		}
 		#endregion
 

@@ -169,7 +169,14 @@ namespace Telvovo.Core.Player
                         {
                             // The error is logged and swallowed, so a failed setup shows up only
                             // as false state, and calls that use _playerInterface can then fail.
+                            // A player made before the failure is disposed, so a later call does
+                            // not leave it running beside the one it makes.
                             Diagnostics.LoggingController.LogError(ex, "");
+                            if (_playerInterface != null)
+                            {
+                                _playerInterface.Dispose();
+                                _playerInterface = null;
+                            }
                             _isInitialized = false;
                         }
                     }
@@ -265,8 +272,8 @@ namespace Telvovo.Core.Player
         private void StartBackgroundQueueThread()
         {
             // Runs a loop that asks the player to save any changed state, then waits up to 60000
-            // ms (one minute) or until Dispose signals. The thread is not marked as background, so
-            // it keeps running until Dispose sets _exit.
+            // ms (one minute) or until Dispose signals. It runs until Dispose sets _exit, as a
+            // background thread, so a player that is never disposed does not keep the process open.
             new Thread(new ThreadStart(() =>
             {
                 while (!_exit)
@@ -288,7 +295,7 @@ namespace Telvovo.Core.Player
                     // out the rest of the minute.
                     _exitEvent.WaitOne(60000);
                 }
-            })).Start();
+            })) { IsBackground = true }.Start();
         }
 
         #endregion
@@ -407,11 +414,11 @@ namespace Telvovo.Core.Player
                         gameInfo.IsPrecached = gameInfo.PercentComplete >= gameInfo.PreCachePercent;
                     }
                 }
-            }
 
-            // Returns every cached game, including ones added earlier that the player did not list
-            // this time.
-            return _installedGames.Values.ToList();
+                // Returns every cached game, including ones added earlier that the player did not
+                // list this time; copied under the lock, as another thread may change the cache.
+                return _installedGames.Values.ToList();
+            }
         }
 
         /// <summary>
@@ -1058,7 +1065,7 @@ namespace Telvovo.Core.Player
         }
 
         /// <summary>
-        /// True whenever a Partner is set; it does not look at whether InitializePlayer succeeded.
+        /// True when a Partner is set and InitializePlayer has succeeded.
         /// </summary>
         public bool Initialized
         {
@@ -1067,7 +1074,7 @@ namespace Telvovo.Core.Player
                 bool retVal = true;
                 try
                 {
-                    if (_partner == null)
+                    if (_partner == null || !_isInitialized)
                     {
                         throw new Exception();
                     }
