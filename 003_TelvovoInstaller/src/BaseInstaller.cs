@@ -284,7 +284,7 @@ namespace Telvovo.Installer
             
             if (!string.IsNullOrEmpty(newInstaller))
             {
-                string commandLine = String.Join(" ", Environment.GetCommandLineArgs().Skip(1).ToArray());
+                string commandLine = String.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => a.Contains(" ") ? "\"" + a + "\"" : a).ToArray());
                 commandLine = commandLine + " " + Partner.ToCommandLine(_partner);
                 Helper.LaunchElevated(newInstaller, commandLine);              
                 return false;

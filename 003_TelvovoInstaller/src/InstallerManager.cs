@@ -231,15 +231,16 @@ namespace Telvovo.Installer
                     {
                         try
                         {
-                            Process p = Process.Start(installFile.Destination);
-                            
-                            if (installFile.WaitForExit)
+                            using (Process p = Process.Start(installFile.Destination))
                             {
-                                p.WaitForExit();
-                            }
-                            else
-                            {
-                                Thread.Sleep(1000);
+                                if (installFile.WaitForExit)
+                                {
+                                    p.WaitForExit();
+                                }
+                                else
+                                {
+                                    Thread.Sleep(1000);
+                                }
                             }
 
                         }

@@ -56,9 +56,10 @@ namespace Telvovo.Installer
                 {
                     Trace.WriteLine("Elevating installer process...");
 
-                    string cmdLine = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).ToArray());
+                    string cmdLine = string.Join(" ", Environment.GetCommandLineArgs().Skip(1).Select(a => a.Contains(" ") ? "\"" + a + "\"" : a).ToArray());
 
-                    LaunchElevated(Application.ExecutablePath, cmdLine);
+                    if (!LaunchElevated(Application.ExecutablePath, cmdLine))
+                        return FAILURE;
                 }
                 
             }
@@ -91,7 +92,10 @@ namespace Telvovo.Installer
             return identity.IsInRole(WindowsBuiltInRole.Administrator);
         }
 
-        public static void LaunchElevated(string fileName, string args)
+        /// <summary>
+        /// False when the elevated process could not be started, e.g. when the prompt was declined.
+        /// </summary>
+        public static bool LaunchElevated(string fileName, string args)
         {
             var psi = new ProcessStartInfo();
 
@@ -111,7 +115,9 @@ namespace Telvovo.Installer
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.ToString());
+                return false;
             }
+            return true;
         }
 
         private static Assembly OnResolveAssembly(Object sender, ResolveEventArgs args)

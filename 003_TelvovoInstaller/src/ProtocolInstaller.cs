@@ -31,8 +31,12 @@ namespace Telvovo.Installer
                 protocolKey.SetValue("", string.Format("URL:{0} Protocol", Partner.Security.ProtocolName));
                 protocolKey.SetValue("URL Protocol", "");
 
-                //Set the icon for the protocol, we're going to use our client icon
-                protocolKey.SetValue("DefaultIcon", string.Format("{0},1", Path.GetFileName(installDir)));
+                //Set the icon for the protocol, we're going to use our client icon: the default
+                //value of the DefaultIcon subkey, with the launcher's full path
+                using (RegistryKey iconKey = protocolKey.CreateSubKey("DefaultIcon"))
+                {
+                    iconKey.SetValue("", string.Format("{0},1", installDir));
+                }
 
                 //Tell the registry where to find our installation
                 string commandStub = @"shell\open\command";
@@ -41,7 +45,9 @@ namespace Telvovo.Installer
                 if (protocolShellOpenCommand != null)
                 {
                     protocolShellOpenCommand.SetValue("", string.Format("\"{0}\" \"%1\"", installDir));
+                    protocolShellOpenCommand.Close();
                 }
+                protocolKey.Close();
             }
         }
 
@@ -58,12 +64,14 @@ namespace Telvovo.Installer
                 if (protocolShellOpenCommand != null)
                 {
                     string defaultCommand = protocolShellOpenCommand.GetValue("") as string;
+                    protocolShellOpenCommand.Close();
                     if(!string.IsNullOrEmpty(defaultCommand) && defaultCommand.Contains(installDir))
                     {
                         protocolKey.Close();
                         Registry.ClassesRoot.DeleteSubKeyTree(partner.Security.ProtocolName);
                     }
                 }
+                protocolKey.Close();
             }
         }
 

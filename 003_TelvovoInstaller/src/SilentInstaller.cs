@@ -57,7 +57,8 @@ namespace Telvovo.Installer
 
             if(waitUntilFinished)
                 InstallCompleteEvent.WaitOne();
-            return InstallSuccess.Value;
+            // An install that is still running has not succeeded yet.
+            return InstallSuccess.GetValueOrDefault();
         }
 
         void _installer_OnInstallError(object sender, InstallEventArg e)
@@ -104,12 +105,13 @@ namespace Telvovo.Installer
                 message.Headers.Add("eventname", "OnInstallerComplete");
 
                 _tcp.SendMessage(message);
-                Terminate();
             }
             catch (Exception ex)
             {
                 Core.Diagnostics.LoggingController.LogError(ex, "");
             }
+
+            Terminate();
         }
 
         void _installer_OnInstallProgress(object sender, InstallEventArg e)

@@ -109,11 +109,16 @@ namespace Telvovo.Installer
                                     try
                                     {
                                         _installedGames = player.GetInstalledGamesLocalOnly();
-                                        _gameLoadEvent.Set();
                                     }
                                     catch (Exception ex)
                                     {
+                                        // No list to show, but the wizard goes on to the shared components.
+                                        _installedGames = new List<Game>();
                                         Core.Diagnostics.LoggingController.LogError(ex, "");
+                                    }
+                                    finally
+                                    {
+                                        _gameLoadEvent.Set();
                                     }
                                 }).Start();                
 
@@ -177,7 +182,18 @@ namespace Telvovo.Installer
             //Delete client files
             string partnerdir = _partner.GetPartnerRootDirectory();
             if (System.IO.Directory.Exists(partnerdir))
-                System.IO.Directory.Delete(partnerdir, true);
+            {
+                // A file in use or denied is removed at the next restart instead.
+                try
+                {
+                    System.IO.Directory.Delete(partnerdir, true);
+                }
+                catch (Exception ex)
+                {
+                    LoggingController.LogError(ex, "");
+                    Helper.MarkDirectoryForDelete(partnerdir);
+                }
+            }
 
             Helper.UnregisterFile(System.IO.Path.Combine(_executionDirectory, "cylarix.dll"));
 

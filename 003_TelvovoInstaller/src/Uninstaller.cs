@@ -20,7 +20,10 @@ namespace Telvovo.Installer
                 {
                     Uninstall uninstaller = new Uninstall(Partner, Config);
                     if (uninstaller.ShowDialog() == DialogResult.Cancel)
+                    {
                         CancelUninstall();
+                        uninstalled = false;
+                    }
                 }
             }
             else

@@ -156,6 +156,27 @@ namespace Telvovo.Tests
         }
     }
 
+    /// <summary>An X display of its own (Xvfb, which picks a free number) for a program's windows.</summary>
+    sealed class VirtualDisplay : IDisposable
+    {
+        readonly Process _xvfb;
+        public readonly string Name;
+
+        public VirtualDisplay()
+        {
+            _xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            _xvfb.ErrorDataReceived += (s, e) => { };
+            _xvfb.BeginErrorReadLine();
+            Name = ":" + _xvfb.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            try { _xvfb.Kill(); _xvfb.WaitForExit(5000); } catch (Exception) { }
+            _xvfb.Dispose();
+        }
+    }
+
     static class Wait
     {
         public static bool Until(Func<bool> condition, TimeSpan timeout)

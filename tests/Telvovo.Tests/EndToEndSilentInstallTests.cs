@@ -235,6 +235,44 @@ namespace Telvovo.Tests
             }
         }
 
+        /// <summary>The silent installer run without waiting, then waited for.</summary>
+        const string SilentProbe = @"
+using System;
+using Telvovo.Installer;
+
+class SilentProbe
+{
+    static void Main()
+    {
+        var installer = (SilentInstaller)BaseInstaller.GetInstaller();
+        Console.WriteLine(installer.Run(false));
+        installer.InstallCompleteEvent.WaitOne();
+        Console.WriteLine(installer.InstallSuccess);
+    }
+}";
+
+        /// <summary>
+        /// Run(false) from the install dir returns at once, while the install goes on, as not (yet)
+        /// successful; the install then completes.
+        /// </summary>
+        [Fact]
+        public void SilentInstall_RunWithoutWaiting_ReturnsWhileTheInstallGoesOn()
+        {
+            using (var machine = new InstallerMachine())
+            using (var server = new PartnerServerProcess(machine.SiteDir))
+            {
+                string installer = machine.PrepareInstaller(machine.InstallDir, server);
+                File.Copy(installer + ".config", Path.Combine(machine.InstallDir, "SilentProbe.exe.config"));
+                string probe = CoreTestSupport.CompileProgram(machine.InstallDir, "SilentProbe", SilentProbe, installer);
+                string output;
+
+                Assert.True(0 == Processes.RunMono(probe, Args, machine.InstallDir, machine.Environment, TimeSpan.FromSeconds(60), out output), output + machine.ReadLog());
+                string[] lines = output.Trim().Split('\n');   // SampleGame, run after the install, writes to the same output
+                Assert.Equal(new[] { "False", "True" }, new[] { lines.First(), lines.Last() });
+                Assert.True(File.Exists(Path.Combine(machine.InstallDir, "ran.txt")), "RunAfterInstall did not run SampleGame.exe");
+            }
+        }
+
         [Fact]
         public void SelfUpdate_NewerInstallerOnTheServerIsDownloadedCheckedAndStartedAndTheRunStops()
         {

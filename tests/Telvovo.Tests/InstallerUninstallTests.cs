@@ -52,6 +52,70 @@ namespace Telvovo.Tests
         }
 
         /// <summary>
+        /// Goes through the uninstall wizard as a user: Uninstall on the welcome page, then, once the
+        /// games list is shown, Exit.
+        /// </summary>
+        const string UninstallProbe = @"
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+using Telvovo.Installer;
+
+class UninstallProbe
+{
+    static int _step;
+
+    [STAThread]
+    static void Main()
+    {
+        Application.Idle += Drive;
+        Console.WriteLine(BaseInstaller.GetInstaller().Run(true));
+    }
+
+    static void Drive(object sender, EventArgs e)
+    {
+        foreach (Form form in Application.OpenForms)
+        {
+            if (form is Uninstall && form.Visible && _step < 2)
+            {
+                string button = _step++ == 0 ? ""btnUninstall"" : ""btnExit"";
+                ((Button)typeof(Uninstall).GetField(button, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).PerformClick();
+                return;
+            }
+        }
+    }
+}";
+
+        /// <summary>
+        /// The wizard of an uninstaller run from its temp folder, as PrepareForUninstall relaunches it.
+        /// The games list goes through the player's WPF Dispatcher, which Mono lacks, so fetching it
+        /// fails: the wizard still shows the (empty) list, and Exit cancels the uninstall, which Run
+        /// then reports as not done.
+        /// </summary>
+        [Fact]
+        public void UninstallWizard_ShowsTheGamesListWhenFetchingItFails_AndExitCancels()
+        {
+            string id = NewId();
+            using (var machine = new InstallerMachine())
+            using (var display = new VirtualDisplay())
+            {
+                string folder = Path.Combine(machine.TmpDir, "Telvovo", id);
+                Directory.CreateDirectory(folder);
+                foreach (string file in Directory.GetFiles(Repo.InstallerBin).Where(f => f.EndsWith(".dll") || f.EndsWith("TelvovoInstaller.exe")))
+                    File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+                File.WriteAllText(Path.Combine(folder, id + "-installer-config.xml"),
+                    "<InstallerConfig><InstallConstants><CORE>" + machine.Temp.Sub("core") + "</CORE></InstallConstants></InstallerConfig>");
+                string exe = CoreTestSupport.CompileProgram(folder, "UninstallProbe", UninstallProbe, Path.Combine(folder, "TelvovoInstaller.exe"), "System.Windows.Forms.dll");
+                var environment = machine.Environment;
+                environment["DISPLAY"] = display.Name;
+                string output;
+
+                Assert.True(0 == Processes.RunMono(exe, "-uninstall -partner " + id + " -host " + id + ".example", folder, environment, TimeSpan.FromSeconds(60), out output), output);
+                Assert.Equal("False", output.Trim().Split('\n').Last());
+            }
+        }
+
+        /// <summary>
         /// A silent install (mono subprocess, from the install dir) of a partner of its own, whose
         /// config names an absolute install dir so that this process resolves the same folder; the
         /// link protocol written by the protocol installer's own method; a partner folder.
