@@ -43,7 +43,7 @@ namespace Telvovo.Tests
         }
 
         public static string StubsBin { get { return Path.Combine(Root, "stubs", "bin"); } }
-        public static string InstallerBin { get { return Path.Combine(Root, "003_TelvovoInstaller", "bin", "Debug", "net48"); } }
+        public static string InstallerBin { get { return Path.Combine(Root, "TelvovoInstaller", "bin", "Debug", "net48"); } }
         public static string Site { get { return Path.Combine(Root, "stubs", "site"); } }
         public static string ServerExe { get { return Path.Combine(Root, "stubs", "PartnerServer", "bin", "Debug", "net48", "PartnerServer.exe"); } }
     }
