@@ -6,7 +6,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// The cache map that lets an interrupted download resume (Downloads/CacheMap/CacheMapManger.cs), on the
+    /// The cache map that lets an interrupted download resume (Downloads/CacheMap/CacheMapManager.cs), on the
     /// kernel32 file-mapping stand-in.
     /// </summary>
     public class CoreCacheMapTests
