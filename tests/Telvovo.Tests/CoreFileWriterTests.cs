@@ -9,7 +9,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// The writer that a download's chunks go through (Downloads/FileWriter.2.cs): the download threads
+    /// The writer that a download's chunks go through (Downloads/FileWriter.cs): the download threads
     /// hand it chunks as soon as it exists, and the downloader completes or terminates it.
     /// </summary>
     public class CoreFileWriterTests
