@@ -120,14 +120,14 @@ namespace Telvovo.Core.Downloads
                 req.KeepAlive = true;
 
                 //add the range header
-                String n = "Range";
+                String headerName = "Range";
                 // HTTP byte ranges are inclusive, so the end is offset plus length minus one, and
                 // offset 1048576 with length 65536 requests bytes=1048576-1114111.
-                String v = String.Format("bytes={0}-{1}", job.SourceOffset, (job.SourceOffset + job.ChunkLength - 1));
+                String headerValue = String.Format("bytes={0}-{1}", job.SourceOffset, (job.SourceOffset + job.ChunkLength - 1));
                 // Range is a restricted header that WebHeaderCollection's public Add rejects on a
                 // request, so the non-public AddWithoutValidate is called by reflection instead.
-                MethodInfo mi = typeof(System.Net.WebHeaderCollection).GetMethod("AddWithoutValidate", BindingFlags.NonPublic | BindingFlags.Instance);
-                mi.Invoke(req.Headers, new string[] { n, v });
+                MethodInfo addWithoutValidate = typeof(System.Net.WebHeaderCollection).GetMethod("AddWithoutValidate", BindingFlags.NonPublic | BindingFlags.Instance);
+                addWithoutValidate.Invoke(req.Headers, new string[] { headerName, headerValue });
 
                 // get a web response
                 resp = (HttpWebResponse)req.GetResponse();

@@ -79,8 +79,7 @@ namespace Telvovo.Core.Downloads
         /// </summary>
         long _totalBytesWritten = 0;
         /// <summary>
-        /// Starts true, so GetNextChunk hands out nothing until Start's dispatcher thread clears
-        /// it.
+        /// Starts true, so GetNextChunk hands out nothing until Start clears it.
         /// </summary>
         bool _terminated = true;
         List<DownloadThread> _downloadThreads = new List<DownloadThread>();
@@ -586,7 +585,7 @@ namespace Telvovo.Core.Downloads
                                 // gives numChunks 2 and remaining 151,424, so it becomes three
                                 // chunks, the last one 151,424 bytes; a 1,048,576-byte job has
                                 // remaining 0 and stays at two full chunks.
-                                int remaining = (int)(job.TotalSize - ((long)numChunks * (long)_chunkSize));
+                                int remaining = (int)(job.TotalSize - ((long)numChunks * _chunkSize));
 
                                 if (remaining > 0)
                                 {
@@ -732,12 +731,12 @@ namespace Telvovo.Core.Downloads
         /// Returns null after logging if the writer can't be built; ownCacheMap tells the writer
         /// whether the cache map it gets is its own to terminate.
         /// </summary>
-        FileWriter CreateNewWriter(string fileName, long fileSize, CacheMapAccessor cachMapAccessor, bool ownCacheMap)
+        FileWriter CreateNewWriter(string fileName, long fileSize, CacheMapAccessor cacheMapAccessor, bool ownCacheMap)
         {
             FileWriter writer = null;
             try
             {
-                writer = new FileWriter(fileName, fileSize, cachMapAccessor, ownCacheMap);
+                writer = new FileWriter(fileName, fileSize, cacheMapAccessor, ownCacheMap);
                 writer.OnFileWriterProgress += writer_OnFileWriterProgress;
                 writer.OnFileWriterError += writer_OnFileWriterError;
 
@@ -899,23 +898,22 @@ namespace Telvovo.Core.Downloads
                 return;
             }
             Uri sourceUri = new Uri(source);
-            string destFile = dest;
         
             
-            bool delCacheMap = false;
+            bool ownCacheMap = false;
             
-            //derive mapFile path from destFile
+            //derive mapFile path from dest
             LoggingController.Log(string.Format("Downloading {0} to {1}. SourceOffset={2} Length={3} SourceUTC={4}",source,dest,sourceOffset,length,sourceUTC));
 
             if (cacheMap == null)
             {
                 
-                CacheMapManager _cacheManager;
-                string mapFilePath = Path.Combine(Path.GetDirectoryName(destFile), Path.GetFileNameWithoutExtension(destFile) + ".map");
+                CacheMapManager cacheMapManager;
+                string mapFilePath = Path.Combine(Path.GetDirectoryName(dest), Path.GetFileNameWithoutExtension(dest) + ".map");
                 
-                _cacheManager = new CacheMapManager(mapFilePath, length, _chunkSize);
-                cacheMap = _cacheManager.GetCacheMapAccessor();
-                delCacheMap = true; // if caching new map owner needs to terminate it
+                cacheMapManager = new CacheMapManager(mapFilePath, length, _chunkSize);
+                cacheMap = cacheMapManager.GetCacheMapAccessor();
+                ownCacheMap = true; // if caching new map owner needs to terminate it
             }
             
             
@@ -926,11 +924,11 @@ namespace Telvovo.Core.Downloads
                 SourceOffset = sourceOffset,
                 TotalSize = length,
                 SourceUTC = sourceUTC,
-                DestinationFileName = destFile,
+                DestinationFileName = dest,
                 BytesWritten = 0,
                 PercentComplete = 0,
                 UserData = userData,
-                Writer = CreateNewWriter(destFile, length, cacheMap, delCacheMap)
+                Writer = CreateNewWriter(dest, length, cacheMap, ownCacheMap)
             };
 
             // The file is registered before its job is queued, so progress callbacks for its
@@ -940,7 +938,7 @@ namespace Telvovo.Core.Downloads
             {
                 lock (_files)
                 {
-                    _files.Add(destFile, jobFile);
+                    _files.Add(dest, jobFile);
                 }
             }
             catch

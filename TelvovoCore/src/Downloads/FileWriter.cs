@@ -226,23 +226,23 @@ namespace Telvovo.Core.Downloads
                         {
                             try
                             {
-                                FileWriterChunk data = GetNextJob();
-                                if (data != null)
+                                FileWriterChunk chunk = GetNextJob();
+                                if (chunk != null)
                                 {
                                     try
                                     {
                                         // Position is set for every chunk because chunks can
                                         // arrive in any offset order.
-                                        _stream.Position = data.Offset;
-                                        _stream.Write(data.Data, 0, data.Length);
+                                        _stream.Position = chunk.Offset;
+                                        _stream.Write(chunk.Data, 0, chunk.Length);
 
-                                        _totalBytesWritten += data.Length;
+                                        _totalBytesWritten += chunk.Length;
 
                                         DoFileWriterProgress(
                                             new FileWriterEventArgs
                                             {
                                                 FileName = _fileName,
-                                                BytesWritten = data.Length,
+                                                BytesWritten = chunk.Length,
                                                 TotalBytesWritten = _totalBytesWritten
                                             }
                                         );
@@ -254,12 +254,12 @@ namespace Telvovo.Core.Downloads
                                         // before it is tried again. Its failures at Retries 0, 1
                                         // and 2 each requeue it; the next failure sees 3 and
                                         // raises the error.
-                                        if (data.Retries < FileWriter.MAX_RETRIES)
+                                        if (chunk.Retries < FileWriter.MAX_RETRIES)
                                         {
-                                            data.Retries++;
+                                            chunk.Retries++;
                                             lock (_jobs)
                                             {
-                                                _jobs.Add(data);
+                                                _jobs.Add(chunk);
                                             }
                                         }
                                         else

@@ -23,7 +23,7 @@ namespace Telvovo.Core.Messages
         HashSet<TelvovoPlayer> _createdPlayers;
 
         public GetPartnerPlayer GetPartnerPlayer { get; set; }
-        private bool _initalized;
+        private bool _initialized;
 
         public event TCPMessageControllerDelegate OnTerminate;
 
@@ -195,8 +195,8 @@ namespace Telvovo.Core.Messages
                     case PlayerCommand.GetInstalledGames:
                         List<ClientGameService.Game> installed = player.GetInstalledGames();
 
-                        var response1 = new { Command = message.Command.ToString(), Games = installed.ToArray() };
-                        message.Response = Object.ToJSON(response1);
+                        var installedGamesResponse = new { Command = message.Command.ToString(), Games = installed.ToArray() };
+                        message.Response = Object.ToJSON(installedGamesResponse);
 
                         _commsChannel.SendMessage(message);
                         if (player.ScriptablePlayer != null)
@@ -213,8 +213,8 @@ namespace Telvovo.Core.Messages
 
                         ClientGameService.Game game = player.GetGame(liGameId);
 
-                        var response2 = new { Command = message.Command.ToString(), Game = game };
-                        message.Response = Object.ToJSON(response2);
+                        var gameResponse = new { Command = message.Command.ToString(), Game = game };
+                        message.Response = Object.ToJSON(gameResponse);
                         _commsChannel.SendMessage(message);
                         break;
                     case PlayerCommand.QueueGame:
@@ -223,14 +223,14 @@ namespace Telvovo.Core.Messages
 
                         int result = player.QueueGame(productId);
 
-                        var response3 = new { Command = message.Command.ToString(), ProductID = productId, Index = result };
+                        var queueResponse = new { Command = message.Command.ToString(), ProductID = productId, Index = result };
 
                         // send queue that returns from TelvovoPlayer call as a OnPlayerMessage event
                         PlayerMessage msg = PlayerMessage.CreateExternalEvent();
                         msg.Command = message.Command;
                         msg.PartnerID = message.PartnerID;
                         msg.PartnerHost = message.PartnerHost;
-                        msg.Response = Object.ToJSON(response3);
+                        msg.Response = Object.ToJSON(queueResponse);
 
                         _commsChannel.SendMessage(msg);
                         if (player.ScriptablePlayer != null)
@@ -244,7 +244,7 @@ namespace Telvovo.Core.Messages
                         productId = message.RequestParams["productid"];
 
                         // Convert the string to an integer.
-                        Int32 productid = Convert.ToInt32(productId);
+                        Int32 gameId = Convert.ToInt32(productId);
                         SystemCheckType checkType = SystemCheckType.ForInstall;
                         try
                         {
@@ -255,31 +255,31 @@ namespace Telvovo.Core.Messages
                             checkType = SystemCheckType.ForInstall;
                         }
                         ClientGameService.Game pgame = null;
-                        SystemCheckResults results = player.CheckSystem(productid, checkType, out pgame);
+                        SystemCheckResults results = player.CheckSystem(gameId, checkType, out pgame);
 
-                        var response5 = new { Command = message.Command.ToString(), Game = pgame, SystemCheckType = checkType.ToString(), SystemCheckResults = results };
-                        message.Response = Object.ToJSON(response5);
+                        var systemCheckResponse = new { Command = message.Command.ToString(), Game = pgame, SystemCheckType = checkType.ToString(), SystemCheckResults = results };
+                        message.Response = Object.ToJSON(systemCheckResponse);
                         _commsChannel.SendMessage(message);
                         break;
                     case PlayerCommand.InstallGame:
-                        productId = (String)message.RequestParams["productid"];
-                        launchSessionId = (String)message.RequestParams["launchsessionid"];
+                        productId = message.RequestParams["productid"];
+                        launchSessionId = message.RequestParams["launchsessionid"];
                         player.InstallGame(productId, launchSessionId);
 
-                        var response4 = new { Command = message.Command.ToString(), ProductID = productId };
-                        message.Response = Object.ToJSON(response4);
+                        var installResponse = new { Command = message.Command.ToString(), ProductID = productId };
+                        message.Response = Object.ToJSON(installResponse);
                         _commsChannel.SendMessage(message);
                         break;
                     case PlayerCommand.PlayGame:
-                        productId = (String)message.RequestParams["productid"];
-                        launchSessionId = (String)message.RequestParams["launchsessionid"];
+                        productId = message.RequestParams["productid"];
+                        launchSessionId = message.RequestParams["launchsessionid"];
                         player.PlayGame(productId, launchSessionId);
 
                         _commsChannel.SendMessage(message);
                         break;
 
                     case PlayerCommand.PauseDownload:
-                        productId = (String)message.RequestParams["productid"];
+                        productId = message.RequestParams["productid"];
                         player.PauseDownload(productId);
 
                         _commsChannel.SendMessage(message);
@@ -287,7 +287,7 @@ namespace Telvovo.Core.Messages
 
 
                     case PlayerCommand.UninstallGame:
-                        productId = (String)message.RequestParams["productid"];
+                        productId = message.RequestParams["productid"];
 
                         try
                         {

@@ -149,9 +149,8 @@ namespace Telvovo.Core.Coms.TCP
             {
                 NetworkStream clientStream = tcpClient.GetStream();
                 Encoding enc = Encoding.Default;
-                int minLength = MESSAGE_END_TAG.Length;
                 // Kept across passes, since a message may arrive in several reads.
-                List<byte> retPacket = new List<byte>();
+                List<byte> packet = new List<byte>();
 
                 DoOnConnectionOpened(new CommMessage(String.Empty));
 
@@ -171,15 +170,15 @@ namespace Telvovo.Core.Coms.TCP
                             int byteRead = clientStream.ReadByte();
                             if (byteRead != -1)
                             {
-                                retPacket.Add((byte)byteRead);
+                                packet.Add((byte)byteRead);
                                 //end the loop if the data recieved from client is ending with MESSAGE_END_TAG
-                                string message = CompleteMessage(retPacket, enc);
+                                string message = CompleteMessage(packet, enc);
                                 if (message != null)
                                 {
                                     LoggingController.Log("Message received: " + message);
-                                    //send data and reset retpacket
+                                    //send data and reset packet
                                     MessageReceived(tcpClient, message.Trim());
-                                    retPacket.Clear();
+                                    packet.Clear();
                                 }
 
                                 count++;
@@ -242,7 +241,7 @@ namespace Telvovo.Core.Coms.TCP
             try
             {
                 _listener.Start();
-                LoggingController.Log(string.Format("Listerner started. IP = {0} PORT = {1}", IPAddress.Parse(((IPEndPoint)_listener.LocalEndpoint).Address.ToString()), ((IPEndPoint)_listener.LocalEndpoint).Port.ToString()));
+                LoggingController.Log(string.Format("Listerner started. IP = {0} PORT = {1}", ((IPEndPoint)_listener.LocalEndpoint).Address, ((IPEndPoint)_listener.LocalEndpoint).Port.ToString()));
 
                 // In debug mode a throwaway client connects once to confirm the listener accepts
                 // connections; that connection is then accepted and handled like any other.
@@ -370,7 +369,7 @@ namespace Telvovo.Core.Coms.TCP
                     // Compared after the caller's trim; the quit message gets no ID and no table
                     // entry.
                     if (message == QUIT_LISTENER_MESSAGE)
-                        DoOnTerminating(); //terminate listener on QUIT_TCP_LISTENER_MESSAGE
+                        DoOnTerminating(); //terminate listener on QUIT_LISTENER_MESSAGE
                     else
                     {
                         CommMessage msgArgs = null;
