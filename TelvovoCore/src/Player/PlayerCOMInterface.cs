@@ -171,9 +171,9 @@ namespace Telvovo.Core.Player
 		/// Every counter arrives as a string; Convert turns null into 0 and throws FormatException
 		/// on non-numeric text, which leaves this handler before any event is raised.
 		/// </summary>
-		void _queue_OnDownloadProgress(string productID, string DownlaodedBytesStr, string TotalBytesToPlayStr, string TotalBytesStr, string SpeedKBSec, string TimeRemainingSecs)
+		void _queue_OnDownloadProgress(string productID, string DownloadedBytesStr, string TotalBytesToPlayStr, string TotalBytesStr, string SpeedKBSec, string TimeRemainingSecs)
 		{
-			long downloadedBytes = Convert.ToInt64(DownlaodedBytesStr);
+			long downloadedBytes = Convert.ToInt64(DownloadedBytesStr);
 			long totalBytesToPlay = Convert.ToInt64(TotalBytesToPlayStr);
 			long totalBytes = Convert.ToInt64(TotalBytesStr);
 			int speedKBSec = Convert.ToInt32(SpeedKBSec);
@@ -184,7 +184,7 @@ namespace Telvovo.Core.Player
 			// total from producing Infinity or NaN. Example: 512 of 2048 bytes gives 25, and 1 of
 			// 3 gives 33.333..., rounded below to 33.33.
 			if (downloadedBytes != 0 && totalBytes != 0)
-				percentDownloaded = (((double)downloadedBytes / (double)totalBytes) * 100);
+				percentDownloaded = (((double)downloadedBytes / totalBytes) * 100);
 
 			DoOnDownloadProgress(new DownloadProgressEventArgs()
 			{

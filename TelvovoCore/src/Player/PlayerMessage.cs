@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using static Telvovo.Core.Partner;
 using System.Xml;

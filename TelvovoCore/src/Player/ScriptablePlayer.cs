@@ -7,7 +7,6 @@ using Telvovo.Core.Messages;
 using System.Security.Permissions;
 using Newtonsoft.Json;
 using System.Threading;
-using System.Collections.Specialized;
 
 namespace Telvovo.Core.Player
 {
@@ -195,22 +194,22 @@ namespace Telvovo.Core.Player
 					break;
 				case PlayerCommand.QueueGame:
 					var gameid = message.Params["productid"];
-					var qstatus = this._player.QueueGame(gameid);
-					var queueCommand = new { Command = cmd.ToString(), ProductID = gameid, Index = qstatus };
+					var queueIndex = this._player.QueueGame(gameid);
+					var queueCommand = new { Command = cmd.ToString(), ProductID = gameid, Index = queueIndex };
 					ret = queueCommand.ToJSON();
 					break;
 				case PlayerCommand.CheckSystem:
 					var scProductId = message.Params["productid"];
 					var scProductIdInt = Convert.ToInt32(scProductId);
-					var scCheckTypeString = SystemCheckType.ForInstall;
+					var scCheckType = SystemCheckType.ForInstall;
                     try
                     {
-                        scCheckTypeString = (SystemCheckType)Enum.Parse(typeof(SystemCheckType), message.Params["systemchecktype"], true);
+                        scCheckType = (SystemCheckType)Enum.Parse(typeof(SystemCheckType), message.Params["systemchecktype"], true);
                     }
-                    catch (Exception e) { scCheckTypeString = SystemCheckType.ForInstall; }
+                    catch (Exception e) { scCheckType = SystemCheckType.ForInstall; }
                     Game gameInfo = null;
-					var scResult = this._player.CheckSystem(scProductIdInt, scCheckTypeString, out gameInfo);
-                    var scCommand = new { Command = cmd.ToString(), Game = gameInfo, SystemCheckType = scCheckTypeString.ToString(), SystemCheckResults = scResult };
+					var scResult = this._player.CheckSystem(scProductIdInt, scCheckType, out gameInfo);
+                    var scCommand = new { Command = cmd.ToString(), Game = gameInfo, SystemCheckType = scCheckType.ToString(), SystemCheckResults = scResult };
 					ret = scCommand.ToJSON();
 					break;
 				case PlayerCommand.InstallGame:
@@ -278,8 +277,7 @@ namespace Telvovo.Core.Player
 
 		public bool IsEmbeddedSite()
 		{
-			bool retVal = true;
-			return retVal;
+			return true;
 		}
 
 		public void GetInstalledGames(string callback)

@@ -465,15 +465,15 @@ namespace Telvovo.Core.Player
 
             // IDs from the installed-games XML that are not already in the queue are appended, so
             // after this the queue holds every installed game.
-            foreach (string gameID2 in resultList)
+            foreach (string installedGameID in resultList)
             {
-                if (Int32.TryParse(gameID2, out gameID))
+                if (Int32.TryParse(installedGameID, out gameID))
                 {
                     // HashSet.Add returns false for an ID already in the set, which keeps a game
                     // from being appended to the queue twice.
                     if (retVal.Add(gameID)) //Did this item get added to the set or does it already exist
                     {
-                        _playerInterface.AppendGame(gameID2);
+                        _playerInterface.AppendGame(installedGameID);
                         //Add to queue
                     }
                 }
