@@ -144,8 +144,8 @@ namespace Telvovo.Core
         {
             // GetPartnerPlayer either returns a player or throws, so this method returns true or
             // lets the exception propagate.
-            TelvovoPlayer partner = GetPartnerPlayer(partnerID, partnerHost, source);
-            return (partner != null);
+            TelvovoPlayer player = GetPartnerPlayer(partnerID, partnerHost, source);
+            return (player != null);
         }
 
         public void DoOnPartnerInitialize(PartnerEventArgs args)

@@ -44,11 +44,11 @@ namespace Telvovo.Core
                     {
                         //Get the collection of authorized applications.
                         INetFwProfile profile = manager.LocalPolicy.CurrentProfile;
-                        INetFwAuthorizedApplications apps = (INetFwAuthorizedApplications)profile.AuthorizedApplications;
+                        INetFwAuthorizedApplications apps = profile.AuthorizedApplications;
                         //Add the application to the collection.
                         apps.Add(application);
 
-                        INetFwOpenPorts openPorts = (INetFwOpenPorts)profile.GloballyOpenPorts;
+                        INetFwOpenPorts openPorts = profile.GloballyOpenPorts;
                         INetFwOpenPort port = null;
                         foreach(int portNumber in ports)
                         {
@@ -88,7 +88,7 @@ namespace Telvovo.Core
                     INetFwAuthorizedApplications apps = profile.AuthorizedApplications;
                     apps.Remove(appExe);
 
-                    INetFwOpenPorts openPorts = (INetFwOpenPorts)profile.GloballyOpenPorts;
+                    INetFwOpenPorts openPorts = profile.GloballyOpenPorts;
                     foreach(int portNumber in ports)
                     {
                         openPorts.Remove(portNumber, NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP);

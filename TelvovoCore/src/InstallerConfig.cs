@@ -50,8 +50,7 @@ namespace Telvovo.Core
 
         private List<int> GetPortsList(string ports)
         {
-            var list = ports.Split(',');
-            return list.Select(port => Convert.ToInt32(port.Trim())).ToList();
+            return ports.Split(',').Select(port => Convert.ToInt32(port.Trim())).ToList();
         }
 
         private bool GetValue(XAttribute attrib)
@@ -148,15 +147,15 @@ namespace Telvovo.Core
                 }
             }
         
-            _obsoleteFiles =  (from depencies in doc.Descendants("ObsoleteFiles")
-                               from file in depencies.Descendants("File")
+            _obsoleteFiles =  (from section in doc.Descendants("ObsoleteFiles")
+                               from file in section.Descendants("File")
                                select Constants.ApplyReservedWords(
                                    file.Attribute("Name").Value
                                )).ToList();
         
-            _dependencies = (from depencies in
+            _dependencies = (from section in
                                  doc.Descendants("Dependencies")
-                             from file in depencies.Descendants("File")
+                             from file in section.Descendants("File")
                              select new InstallerConfigFile()
                              {
                                  SourceUrl = Constants.ApplyReservedWords(file.Attribute("Source").Value),
@@ -166,8 +165,8 @@ namespace Telvovo.Core
                                  Register = GetValue(file.Attributes("Register").SingleOrDefault())
                              }).ToList();
         
-            _installFiles = (from depencies in doc.Descendants("Files")
-                             from file in depencies.Descendants("File")
+            _installFiles = (from section in doc.Descendants("Files")
+                             from file in section.Descendants("File")
                              select new InstallerConfigFile()
                              {
                                  SourceUrl = Constants.ApplyReservedWords(file.Attribute("Source").Value),
@@ -178,8 +177,8 @@ namespace Telvovo.Core
                              }).ToList();
 
 
-            _firewallExceptions = (from depencies in doc.Descendants("FirewallExceptions")
-                                   from file in depencies.Descendants("Exception")
+            _firewallExceptions = (from section in doc.Descendants("FirewallExceptions")
+                                   from file in section.Descendants("Exception")
                                    select new FirewallException()
                                    {
                                        FileName = Constants.ApplyReservedWords(file.Attribute("Name").Value),
@@ -224,7 +223,6 @@ namespace Telvovo.Core
 
         private static bool DownloadInstallerConfig(SecurityManager security, string sourceUri, string dest, bool forceOverwrite)
         {
-            var result = false;
             var downloader = new FileDownloader();
             if (forceOverwrite)
             {
@@ -232,16 +230,15 @@ namespace Telvovo.Core
             }
             else
             {
-                downloader.DownloadIfNewer(sourceUri.ToString(), dest, null);
+                downloader.DownloadIfNewer(sourceUri, dest, null);
             }
             downloader.Start(true);
-            result = System.IO.File.Exists(dest);
-            return result;
+            return System.IO.File.Exists(dest);
         }
 
         public static InstallerConfig GetInstallerConfigFromServer(SecurityManager security, string dest, bool forceOverwrite)
         {
-            var result = null as InstallerConfig;
+            InstallerConfig result = null;
 
             var sourceUriBuilder = new UriBuilder(security.InstallerLocation);
             sourceUriBuilder.Path = System.IO.Path.Combine(sourceUriBuilder.Path, security.InstallerConfigName);

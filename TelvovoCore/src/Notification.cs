@@ -20,22 +20,22 @@ namespace Telvovo.Core
 
         public static Notification Load(System.Xml.Linq.XElement elem)
         {
-            Notification not = new Notification();
+            Notification notification = new Notification();
             try
             {
-                not.Title = elem.Element("Title").Value;
-                not.Message = elem.Element("Message").Value;
-                not.Language = elem.Attribute("Language").Value;
-                not.Type = (NotificationType)Enum.Parse(typeof(NotificationType), elem.Attribute("NotificationType").Value, true);
+                notification.Title = elem.Element("Title").Value;
+                notification.Message = elem.Element("Message").Value;
+                notification.Language = elem.Attribute("Language").Value;
+                notification.Type = (NotificationType)Enum.Parse(typeof(NotificationType), elem.Attribute("NotificationType").Value, true);
             }
             catch (Exception ex)
             {
-                // An incomplete notification is left out rather than shown with the error as its title.
+                // An incomplete notification is left out.
                 Diagnostics.LoggingController.LogError(ex);
-                not = null;
+                notification = null;
             }
 
-            return not;
+            return notification;
         }
 
         public static List<Notification> Load(System.Xml.Linq.XDocument doc)

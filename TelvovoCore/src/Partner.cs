@@ -78,7 +78,7 @@ namespace Telvovo.Core
 
         public const string COMMANDLINE_FORMAT = "\"%s\" -PXML \"%s\" -WSURL \"%s\"";
         public const int REQUIRED_ARGS = 3;
-        bool _intialized;
+        bool _initialized;
 
         object _initLock = new object();
 
@@ -245,11 +245,11 @@ namespace Telvovo.Core
 
             try
             {
-                if (!_intialized)
+                if (!_initialized)
                 {
                     lock (_initLock)
                     {
-                        if (!_intialized)
+                        if (!_initialized)
                         {
                             XDocument partnerSettings;
                             using (XmlReader reader = XmlReader.Create(expectedPath, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
@@ -293,13 +293,13 @@ namespace Telvovo.Core
                                             InstallSettings.PlayerDescription = settingValue;
                                             break;
                                         case "adddesktopshortcut":
-                                            InstallSettings.AddDesktopShortcut = settingValue.ToLower() == "yes" ? true : false;
+                                            InstallSettings.AddDesktopShortcut = settingValue.ToLower() == "yes";
                                             break;
                                         case "addquicklaunchshortcut":
-                                            InstallSettings.AddQuicklaunchShortcut = settingValue.ToLower() == "yes" ? true : false;
+                                            InstallSettings.AddQuicklaunchShortcut = settingValue.ToLower() == "yes";
                                             break;
                                         case "useaddremoveprograms":
-                                            InstallSettings.UseAddRemovePrograms = settingValue.ToLower() == "yes" ? true : false;
+                                            InstallSettings.UseAddRemovePrograms = settingValue.ToLower() == "yes";
                                             break;
                                         case "launchmode":
                                             InstallSettings.LaunchMode = (LaunchMode)Enum.Parse(typeof(LaunchMode), settingValue, true);
@@ -321,7 +321,7 @@ namespace Telvovo.Core
                                 InstallSettings.UseAddRemovePrograms = true;
                             }
 
-                            _intialized = true;
+                            _initialized = true;
                             DoOnPartnerInitialized();
                         }
                     }

@@ -82,8 +82,7 @@ namespace Telvovo.Core.Diagnostics
                 // in an exception rather than a zero.
                 if (!_diskSpace.ContainsKey(rootDir))
                 {
-                    Exception ex_DirectoryNotFound = new InvalidOperationException("Error getting free drive space for " + path);
-                    throw ex_DirectoryNotFound;
+                    throw new InvalidOperationException("Error getting free drive space for " + path);
                 }            
 
                 return _diskSpace[rootDir];

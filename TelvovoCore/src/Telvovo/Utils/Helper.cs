@@ -144,8 +144,8 @@ namespace Telvovo.Utils
                 }
 
                 // Go through the list of files and remove them
-                FileInfo[] fileInfo = rootInfo.GetFiles();
-                foreach(FileInfo file in fileInfo)
+                FileInfo[] files = rootInfo.GetFiles();
+                foreach(FileInfo file in files)
                 {
                     try
                     {
@@ -189,11 +189,11 @@ namespace Telvovo.Utils
                 string[] parts = args[1].Split('&');
                 foreach(string part in parts)
                 {
-                    string[] p = part.Split('=');
-                    if(p.Length > 1)
+                    string[] keyValue = part.Split('=');
+                    if(keyValue.Length > 1)
                     {
-                        parsedArgs.Add(p[0].ToLower());
-                        parsedArgs.Add(p[1].ToLower());
+                        parsedArgs.Add(keyValue[0].ToLower());
+                        parsedArgs.Add(keyValue[1].ToLower());
                     }
                 }
 
