@@ -73,8 +73,8 @@ namespace Telvovo.Installer
         /// <summary>
         /// Gets a value indicating whether this installer is in uninstall mode.
         /// </summary>
-        /// <value><c>true</c> if this instance is uninsttalling; otherwise, <c>false</c>.</value>
-        public bool IsUninsttalling
+        /// <value><c>true</c> if this instance is uninstalling; otherwise, <c>false</c>.</value>
+        public bool IsUninstalling
         {
             get { return Environment.CommandLine.ToLower().Contains("-uninstall"); }
         }
@@ -218,7 +218,7 @@ namespace Telvovo.Installer
 
             
             string currentInstallDir = Path.GetDirectoryName(_currentExe);
-            string installeFileName = _partner.Security.InstallerName;
+            string installerFileName = _partner.Security.InstallerName;
             string installerConfigFileName = _partner.Security.InstallerConfigName;
             string installerConfigPath = Path.Combine(currentInstallDir, _partner.Security.InstallerConfigName);
             
@@ -236,7 +236,7 @@ namespace Telvovo.Installer
             {
                 // Copy current installer, package and player to temp
                 Directory.CreateDirectory(tempFolderPath);
-                SafeCopy(Path.Combine(currentInstallDir, installeFileName), Path.Combine(tempFolderPath, installeFileName), true);
+                SafeCopy(Path.Combine(currentInstallDir, installerFileName), Path.Combine(tempFolderPath, installerFileName), true);
                 SafeCopy(installerConfigPath, Path.Combine(tempFolderPath, installerConfigFileName), true);
                 
                 RelocatePlayer(currentInstallDir, tempFolderPath);
@@ -259,7 +259,7 @@ namespace Telvovo.Installer
 
                 if (!runningInRightContext)
                 {
-                    Partner.Security.RunInstaller(Path.Combine(tempFolderPath, installeFileName), true);
+                    Partner.Security.RunInstaller(Path.Combine(tempFolderPath, installerFileName), true);
                     return false; // Cant run the uninstaller from inside cylarix path because it might be locked, cancel this process (running in cylarix path)
                 }
 
@@ -292,7 +292,7 @@ namespace Telvovo.Installer
             else // not updating so run normally
             {
                 string currentInstallDir = Path.GetDirectoryName(_currentExe);
-                string installeFileName = _partner.Security.InstallerName;
+                string installerFileName = _partner.Security.InstallerName;
                 string installerConfigFileName = _partner.Security.InstallerConfigName;
                 string installerConfigPath = Path.Combine(currentInstallDir, _partner.Security.InstallerConfigName);
 
@@ -334,7 +334,7 @@ namespace Telvovo.Installer
                     // Copy this installer, config and all installer dependencies to destination
                     Directory.CreateDirectory(installDir);
                     File.Copy(Path.Combine(currentInstallDir, Path.GetFileName(_currentExe)), 
-                        Path.Combine(installDir, installeFileName), true);
+                        Path.Combine(installDir, installerFileName), true);
                     File.Copy(installerConfigPath, Path.Combine(installDir, installerConfigFileName), true);
                    
                     foreach (InstallerConfigFile dependency in _config.Dependencies)
@@ -360,7 +360,7 @@ namespace Telvovo.Installer
 
                     if (!runningInRightContext)
                     {
-                        Partner.Security.RunInstaller(Path.Combine(installDir, installeFileName), true);
+                        Partner.Security.RunInstaller(Path.Combine(installDir, installerFileName), true);
                         return false; // Cant run the installer from temp directory because it might be locked, cancel this process
                     }
                 }
@@ -369,8 +369,8 @@ namespace Telvovo.Installer
                     // enable installer to open necessary firewall exceptions 
                     if (_config.FirewallExceptions.ContainsKey(_partner.Security.InstallerName))
                     {
-                        FirewallException ex = _config.FirewallExceptions[_partner.Security.InstallerName];
-                        FirewallManager.AddFireWallException(ex.FileName, ex.Description ?? ex.FileName, ex.Ports);
+                        FirewallException firewallException = _config.FirewallExceptions[_partner.Security.InstallerName];
+                        FirewallManager.AddFireWallException(firewallException.FileName, firewallException.Description ?? firewallException.FileName, firewallException.Ports);
                     }
                 }
             }
@@ -385,21 +385,20 @@ namespace Telvovo.Installer
         public void FinalizeInstall()
         {
             // Nothing to clean up unless uninstalling, return.
-            if (!IsUninsttalling && Partner != null)
+            if (!IsUninstalling && Partner != null)
             {
                 return;
             }
 
             // If we are uninstalling, we are in temp directory, we will not install
-            if (IsUninsttalling)
+            if (IsUninstalling)
             {
                 try
                 {
                     var yumDirectory = Path.GetDirectoryName(_currentExe);
 
                     // Unregister player before deleting
-                    string name = Path.Combine(yumDirectory, "cylarix.dll");
-                    Helper.UnregisterFile(name);
+                    Helper.UnregisterFile(Path.Combine(yumDirectory, "cylarix.dll"));
 
                     // Mark the current directory for deletion.
                     Helper.MarkDirectoryForDelete(yumDirectory);

@@ -22,7 +22,7 @@ namespace Telvovo.Installer
              * hit a link with our protocol it should be opened by our launcher
              */
             //The launcher that we installed
-            string installDir = Path.Combine(Config.InstallDirectory, Partner.Security.LauncherName);
+            string launcherPath = Path.Combine(Config.InstallDirectory, Partner.Security.LauncherName);
             //Let's open our protocol key
             RegistryKey protocolKey = Registry.ClassesRoot.CreateSubKey(Partner.Security.ProtocolName);
 
@@ -35,7 +35,7 @@ namespace Telvovo.Installer
                 //value of the DefaultIcon subkey, with the launcher's full path
                 using (RegistryKey iconKey = protocolKey.CreateSubKey("DefaultIcon"))
                 {
-                    iconKey.SetValue("", string.Format("{0},1", installDir));
+                    iconKey.SetValue("", string.Format("{0},1", launcherPath));
                 }
 
                 //Tell the registry where to find our installation
@@ -44,7 +44,7 @@ namespace Telvovo.Installer
 
                 if (protocolShellOpenCommand != null)
                 {
-                    protocolShellOpenCommand.SetValue("", string.Format("\"{0}\" \"%1\"", installDir));
+                    protocolShellOpenCommand.SetValue("", string.Format("\"{0}\" \"%1\"", launcherPath));
                     protocolShellOpenCommand.Close();
                 }
                 protocolKey.Close();
@@ -53,7 +53,7 @@ namespace Telvovo.Installer
 
         public static void UnRegisterProtocolHandler(Partner partner, InstallerConfig config)
         {
-            string installDir = Path.Combine(config.InstallDirectory, partner.Security.LauncherName);
+            string launcherPath = Path.Combine(config.InstallDirectory, partner.Security.LauncherName);
             RegistryKey protocolKey = Registry.ClassesRoot.OpenSubKey(partner.Security.ProtocolName);
             
             if(protocolKey != null)
@@ -65,7 +65,7 @@ namespace Telvovo.Installer
                 {
                     string defaultCommand = protocolShellOpenCommand.GetValue("") as string;
                     protocolShellOpenCommand.Close();
-                    if(!string.IsNullOrEmpty(defaultCommand) && defaultCommand.Contains(installDir))
+                    if(!string.IsNullOrEmpty(defaultCommand) && defaultCommand.Contains(launcherPath))
                     {
                         protocolKey.Close();
                         Registry.ClassesRoot.DeleteSubKeyTree(partner.Security.ProtocolName);

@@ -37,10 +37,10 @@ namespace Telvovo.Installer
             }
         }
 
-        public ScriptableInstaller(WebBrowser webBroser, Partner partner, InstallerConfig config)
+        public ScriptableInstaller(WebBrowser webBrowser, Partner partner, InstallerConfig config)
             : base(null)
         {
-            _webBrowser = webBroser;
+            _webBrowser = webBrowser;
             _partner = partner;
             _config = config;
         }
@@ -56,11 +56,7 @@ namespace Telvovo.Installer
         /// </param>
         private void HandleException(string method, Exception ex)
         {
-            string ErrorMessage = String.Format("{0} Exception = {1}", new object[]
-				{
-					method,
-					ex.ToString()
-				});
+            string ErrorMessage = String.Format("{0} Exception = {1}", method, ex.ToString());
 
             var o = new { Action = "OnInstallError", Data = ErrorMessage};
 

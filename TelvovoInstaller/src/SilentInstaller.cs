@@ -41,8 +41,8 @@ namespace Telvovo.Installer
             //Add Firewall exceptions
             if (Config.FirewallExceptions.ContainsKey(Partner.Security.InstallerName))
             {
-                Core.FirewallException exception = Config.FirewallExceptions[Partner.Security.InstallerName];
-                FirewallManager.AddFireWallException(exception.FileName, exception.Description ?? exception.FileName, exception.Ports);
+                Core.FirewallException firewallException = Config.FirewallExceptions[Partner.Security.InstallerName];
+                FirewallManager.AddFireWallException(firewallException.FileName, firewallException.Description ?? firewallException.FileName, firewallException.Ports);
             }
 
             //open the channel that keeps the Player informed
