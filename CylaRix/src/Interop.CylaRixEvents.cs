@@ -1,8 +1,8 @@
 /*
  * The outgoing (source) interface of the native download queue, the delegates its events take,
- * the _Event interface that GameStreamQueueClass and the coclass interfaces expose, and the
- * EventProvider that joins a subscriber to the native connection point through
- * IGameStreamQueueEvents_SinkHelper. The native type library's DispIds and event interface
+ * the _Event interface that GameStreamQueueClass and its coclass interface expose, the Control
+ * coclass interface, and the EventProvider that joins a subscriber to the native connection point
+ * through IGameStreamQueueEvents_SinkHelper. The native type library's DispIds and event interface
  * identifier are not known here: the methods are numbered in the sink helper's order, and the Guid
  * is this assembly's own.
  */

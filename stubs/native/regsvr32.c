@@ -16,12 +16,12 @@ int main(int argc, char** argv)
     const char* file = NULL;
     int silent = 0, unregister = 0;
     for (int i = 1; i < argc; i++) {
-        const char* a = argv[i];
-        if ((a[0] == '/' || a[0] == '-') && strlen(a) == 2 && strchr("sSuU", a[1])) {
-            if (a[1] == 's' || a[1] == 'S') silent = 1;
+        const char* arg = argv[i];
+        if ((arg[0] == '/' || arg[0] == '-') && strlen(arg) == 2 && strchr("sSuU", arg[1])) {
+            if (arg[1] == 's' || arg[1] == 'S') silent = 1;
             else unregister = 1;
         } else if (!file) {
-            file = a;
+            file = arg;
         }
     }
     if (!file) {

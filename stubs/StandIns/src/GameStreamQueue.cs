@@ -38,11 +38,11 @@ namespace StandIn
         {
             foreach (string line in State.ReadLines(FileName))
             {
-                string[] f = line.Split('\t');
-                if (f.Length < 6)
+                string[] fields = line.Split('\t');
+                if (fields.Length < 6)
                     continue;
-                entries.Add(new Entry { ProductID = f[0], BundleID = f[1], SessionID = f[2], Title = f[3], Tags = f[4],
-                                        Status = (EnumGameStatus)Enum.Parse(typeof(EnumGameStatus), f[5]) });
+                entries.Add(new Entry { ProductID = fields[0], BundleID = fields[1], SessionID = fields[2], Title = fields[3], Tags = fields[4],
+                                        Status = (EnumGameStatus)Enum.Parse(typeof(EnumGameStatus), fields[5]) });
             }
         }
 
