@@ -14,7 +14,7 @@ namespace Telvovo.Tests
         [Fact]
         public void CachedBlocksSurviveReopeningUnlessTheSizeChanged()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             string map = Path.Combine(dir, "maps", "Game.bin.map");
             try
             {
@@ -44,7 +44,7 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 
@@ -55,7 +55,7 @@ namespace Telvovo.Tests
         [Fact]
         public void MarkingBlocksWhileTheMapIsClosedDoesNotFault()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
                 for (int i = 0; i < 200; i++)
@@ -74,7 +74,7 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
     }

@@ -9,7 +9,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// The checks that jobs rest on: the PE check before an installer or a RunAfterInstall file is started
+    /// The checks that the install rests on: the PE check before an installer or a RunAfterInstall file is started
     /// (Telvovo/Utils/Helper.cs, Win32.cs) and the system check for a game (Diagnostics/SystemChecker.cs).
     /// </summary>
     public class CoreChecksTests
@@ -18,7 +18,7 @@ namespace Telvovo.Tests
         public void OnlyAStartableExeIsAValidExe()
         {
             string exe = typeof(Telvovo.Installer.BaseInstaller).Assembly.Location;
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
                 string text = Path.Combine(dir, "readme.exe");
@@ -28,9 +28,9 @@ namespace Telvovo.Tests
 
                 // The same exe with a subsystem Windows does not start (10: EFI application).
                 byte[] bytes = File.ReadAllBytes(exe);
-                int subsystem = BitConverter.ToInt32(bytes, 0x3C) + 4 + 20 + 68;
-                bytes[subsystem] = 10;
-                bytes[subsystem + 1] = 0;
+                int subsystemOffset = BitConverter.ToInt32(bytes, 0x3C) + 4 + 20 + 68;
+                bytes[subsystemOffset] = 10;
+                bytes[subsystemOffset + 1] = 0;
                 string efi = Path.Combine(dir, "efi.exe");
                 File.WriteAllBytes(efi, bytes);
 
@@ -43,7 +43,7 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 

@@ -29,7 +29,7 @@ namespace Telvovo.Tests
         [Fact]
         public void ChunksHandedOverAtOnceAreAllOnDiskWhenCompleteFileReturns()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
                 byte[] expected = Enumerable.Range(0, ChunkSize * Chunks).Select(b => (byte)(b % 251 + 1)).ToArray();
@@ -46,7 +46,7 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 
@@ -54,7 +54,7 @@ namespace Telvovo.Tests
         [Fact]
         public void WriterTerminatedRightAfterItIsMadeEnds()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
                 var stopping = new Thread(() =>
@@ -67,7 +67,7 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
     }

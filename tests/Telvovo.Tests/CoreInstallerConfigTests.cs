@@ -16,7 +16,7 @@ namespace Telvovo.Tests
     }
 
     /// <summary>
-    /// The installer config (InstallerConfig.cs) that the install and uninstall jobs are driven by, read
+    /// The installer config (InstallerConfig.cs) that the install and uninstall are driven by, read
     /// from a local file as the installer reads the one it downloaded.
     /// </summary>
     [Collection("core-reserved-words")]
@@ -37,7 +37,7 @@ namespace Telvovo.Tests
         public void ConfigGivesTheInstallDirectoryFilesAndFirewallExceptions()
         {
             var saved = new Dictionary<string, string>(Constants.ReservedWords);
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
                 InstallerConfig config = Parse(dir, "demo-installer-config.xml",
@@ -100,7 +100,7 @@ namespace Telvovo.Tests
                 Constants.ReservedWords.Clear();
                 foreach (var word in saved)
                     Constants.ReservedWords.Add(word.Key, word.Value);
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
     }

@@ -13,15 +13,15 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// The launcher listener (job 6, ClientManager.cs, Messages/TCPMessageController.cs,
-    /// Coms/TCP/TCPCommunicationsChannel.cs) and the script bridge (job 8, Player/ScriptablePlayer.cs).
+    /// The launcher listener (ClientManager.cs, Messages/TCPMessageController.cs,
+    /// Coms/TCP/TCPCommunicationsChannel.cs) and the script bridge (Player/ScriptablePlayer.cs).
     /// A listener that builds a player runs in a launcher process of its own (LauncherHost below), as a
     /// launcher runs it; the test is the second launcher start that forwards its command line to it.
     /// All use of port 40000 is in the "listener" collection, which runs in the parallel phase, before the
     /// installer collection (whose installer runs ask the listener on 40000 to quit).
     /// In the test process itself no TelvovoPlayer may be built: the player's queue events stay
     /// subscribed on the COM stand-in, and when xunit unloads the test AppDomain Mono aborts in the GC;
-    /// and a second player in one Mono process fails in Dispatcher.Run (see the report).
+    /// and a second player in one Mono process fails in Dispatcher.Run.
     /// </summary>
     [Collection("listener")]
     public class CoreListenerTests
@@ -69,7 +69,7 @@ class LauncherHost
 
         /// <summary>
         /// Probes with a synchronous connect: a ConnectToListener that times out leaves a pending connect
-        /// whose completion, under Mono, throws on a pool thread and ends the process (see the report).
+        /// whose completion, under Mono, throws on a pool thread and ends the process.
         /// </summary>
         static bool ListenerAccepts()
         {
@@ -91,17 +91,17 @@ class LauncherHost
         /// Runs the test against a launcher process; the launcher's listener is closed as a launcher
         /// closes it, and the process must then end by itself.
         /// </summary>
-        static void WithLauncher(Action<CoreTestSupport.MonoProgram> test)
+        static void WithLauncher(Action<TestSupport.MonoProgram> test)
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
-                string exe = CoreTestSupport.CompileProgram(dir, "LauncherHost", LauncherHost);
-                using (var launcher = new CoreTestSupport.MonoProgram(exe, PartnerID + " " + Host))
+                string exe = TestSupport.CompileProgram(dir, "LauncherHost", LauncherHost);
+                using (var launcher = new TestSupport.MonoProgram(exe, PartnerID + " " + Host))
                 {
                     Assert.Equal("started", launcher.NextLine(30000));
-                    // The constructor returns before the listener thread accepts connections (see the report).
-                    Assert.True(CoreTestSupport.WaitUntil(ListenerAccepts, 10000), "listener did not start");
+                    // The constructor returns before the listener thread accepts connections.
+                    Assert.True(TestSupport.WaitUntil(ListenerAccepts, 10000), "listener did not start");
 
                     test(launcher);
 
@@ -112,7 +112,7 @@ class LauncherHost
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 
@@ -120,7 +120,7 @@ class LauncherHost
         {
             PlayerMessage reply = ClientManager.SendListenerMessage(PlayerMessage.CreateMessageFromCommandLine(PartnerID, Host, commandLine), true);
             Assert.NotNull(reply);
-            // A connection closed without a reply also comes back as a message, an empty one (see the report);
+            // A connection closed without a reply also comes back as a message, an empty one;
             // here that means the listener was quit, e.g. by another test run on this machine.
             Assert.False(string.IsNullOrEmpty(reply.RawRequest), "no reply to " + string.Join(" ", commandLine));
             return reply;
@@ -144,12 +144,12 @@ class LauncherHost
                 PlayerMessage getGame = Send("Launcher.exe", "command", "GetGame", "productid", "1001");
                 Assert.False(getGame.HasError, getGame.LastError);
                 Assert.Equal(PlayerCommand.GetGame, getGame.Command);
-                Assert.Equal(JTokenType.Null, CoreTestSupport.ReplyBody(getGame)["Game"].Type);
+                Assert.Equal(JTokenType.Null, TestSupport.ReplyBody(getGame)["Game"].Type);
 
                 // A command that reaches the native player is answered with its error here (no WPF Dispatcher on Mono).
                 PlayerMessage queue = Send("Launcher.exe", "command", "QueueGame", "productid", "1001");
                 Assert.Equal("OnPlayerError", queue.Headers["eventname"]);
-                JObject error = CoreTestSupport.ReplyBody(queue);
+                JObject error = TestSupport.ReplyBody(queue);
                 Assert.Equal("OnPlayerError", (string)error["Command"]);
                 Assert.Contains("Dispatcher", (string)error["Message"]);
             });
@@ -198,7 +198,7 @@ class LauncherHost
 
             bridge.sendCommand(MessageSerializer.JsonSerialise(new JSMessage { Command = "DebugMessage", Params = new NameValueCollection { { "message", "hello" } } }));
 
-            Assert.True(CoreTestSupport.WaitUntil(() => calls > 0, 10000), "no answer");
+            Assert.True(TestSupport.WaitUntil(() => calls > 0, 10000), "no answer");
             Thread.Sleep(1000);
             Assert.Equal(1, calls);
         }
@@ -213,7 +213,7 @@ class LauncherHost
             manager.OnPartnerTerminate += (sender, e) => manager.Dispose();
             try
             {
-                Assert.True(CoreTestSupport.WaitUntil(ListenerAccepts, 10000), "listener did not start");
+                Assert.True(TestSupport.WaitUntil(ListenerAccepts, 10000), "listener did not start");
 
                 // No partner header: the message itself comes back flagged with the parse error.
                 const string noPartner = "<PlayerMessage xmlns:i=\"http://www.w3.org/2001/XMLSchema-instance\"><MessageType>Internal</MessageType>" +
@@ -254,7 +254,7 @@ class LauncherHost
                 // Terminate as a message: no answer; the listener raises OnPartnerTerminate and the launcher disposes it.
                 var terminate = new PlayerMessage(Guid.NewGuid().ToString("N")) { PartnerID = PartnerID, PartnerHost = Host, Command = PlayerCommand.Terminate };
                 ClientManager.SendListenerMessage(terminate, false);
-                Assert.True(CoreTestSupport.WaitUntil(() => !ListenerAccepts(), 10000), "listener still running after Terminate");
+                Assert.True(TestSupport.WaitUntil(() => !ListenerAccepts(), 10000), "listener still running after Terminate");
                 Assert.False(ClientManager.IsClientManagerRunning());
             }
             finally

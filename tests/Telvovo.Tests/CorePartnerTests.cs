@@ -8,7 +8,7 @@ namespace Telvovo.Tests
 {
     /// <summary>
     /// The partner a program starts for (Partner.cs): from its command line or a link URL, handed on to a
-    /// relaunched installer, and its settings from Partner.xml under the partner's root folder (job 10).
+    /// relaunched installer, and its settings from Partner.xml under the partner's root folder.
     /// </summary>
     public class CorePartnerTests
     {
@@ -55,17 +55,17 @@ namespace Telvovo.Tests
         [Fact]
         public void PartnerFromALinkUrl()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
-                string exe = CoreTestSupport.CompileProgram(dir, "LinkProbe",
+                string exe = TestSupport.CompileProgram(dir, "LinkProbe",
                     "class LinkProbe { static void Main(string[] args) {\n" +
                     "  Telvovo.Core.Partner p;\n" +
                     "  Telvovo.Core.Partner.GetPartnerDetails(args, true, out p);\n" +
                     "  System.Console.WriteLine(p == null ? \"no partner\" : p.PartnerID + \" \" + p.Host + \" \" + p.Source);\n" +
                     "} }\n");
 
-                using (var probe = new CoreTestSupport.MonoProgram(exe, "\"telvovo-coretests://partner=CoreTests&host=core-tests.example/\""))
+                using (var probe = new TestSupport.MonoProgram(exe, "\"telvovo-coretests://partner=CoreTests&host=core-tests.example/\""))
                 {
                     // Keys and values of the link are lowercased.
                     Assert.Equal("coretests core-tests.example CommandLine", probe.NextLine(30000));
@@ -74,7 +74,7 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 
@@ -121,7 +121,7 @@ namespace Telvovo.Tests
                 // Loaded once: a later call keeps the settings and raises no second initialized event.
                 partner.InitializePartnerSettings();
                 Assert.Same(settings, partner.InstallSettings);
-                Assert.True(CoreTestSupport.WaitUntil(() => initialized > 0, 10000));
+                Assert.True(TestSupport.WaitUntil(() => initialized > 0, 10000));
                 System.Threading.Thread.Sleep(500);
                 Assert.Equal(1, initialized);
 
@@ -136,8 +136,8 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(root);
-                CoreTestSupport.DeleteDirectory(plainRoot);
+                TestSupport.DeleteDirectory(root);
+                TestSupport.DeleteDirectory(plainRoot);
             }
         }
 

@@ -76,10 +76,10 @@ namespace Telvovo.Tests
         [Fact]
         public void NonAsciiTextSurvivesTheWireFormatUnderAnyLocale()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
-                string exe = CoreTestSupport.CompileProgram(dir, "EncodingProbe", @"
+                string exe = TestSupport.CompileProgram(dir, "EncodingProbe", @"
 using System;
 using Telvovo.Core.Player;
 
@@ -100,7 +100,7 @@ class EncodingProbe
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 

@@ -6,7 +6,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// The game player (job 7, Player/TelvovoPlayer.cs over Player/PlayerCOMInterface.cs), built in a
+    /// The game player (Player/TelvovoPlayer.cs over Player/PlayerCOMInterface.cs), built in a
     /// launcher process of its own, as CoreListenerTests explains, on the COM stand-in.
     /// </summary>
     public class CorePlayerTests
@@ -33,10 +33,10 @@ class PlayerHost
         [Fact]
         public void PlayerReportsWhetherItsNativePlayerWasMadeAndDoesNotHoldItsProcessOpen()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
-                string exe = CoreTestSupport.CompileProgram(dir, "PlayerHost", PlayerHost);
+                string exe = TestSupport.CompileProgram(dir, "PlayerHost", PlayerHost);
                 var environment = new Dictionary<string, string> { { "MONO_PATH", Path.GetDirectoryName(typeof(Telvovo.Core.Partner).Assembly.Location) } };
                 string output;
 
@@ -49,7 +49,7 @@ class PlayerHost
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
     }

@@ -40,7 +40,7 @@ namespace Telvovo.Tests
             var events = CreateProvider(source);
             var received = new List<string>();
             IGameStreamQueueEvents_OnCacheCompleteEventHandler handler = id => received.Add(id);
-            IGameStreamQueueEvents_OnDownloadProgressEventHandler progress = (a, b, c, d, e, f) => received.Add(b + ":" + e);
+            IGameStreamQueueEvents_OnDownloadProgressEventHandler progress = (baseUrl, robotName, installDir, currentFile, percent, logMessage) => received.Add(robotName + ":" + percent);
 
             events.OnCacheComplete += handler;
             events.OnDownloadProgress += progress;

@@ -181,7 +181,7 @@ namespace Telvovo.Tests
     {
         public static bool Until(Func<bool> condition, TimeSpan timeout)
         {
-            return CoreTestSupport.WaitUntil(condition, (int)timeout.TotalMilliseconds);
+            return TestSupport.WaitUntil(condition, (int)timeout.TotalMilliseconds);
         }
     }
 

@@ -12,7 +12,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// Silent install and self-update (jobs 1 and 3) run the way a user runs them:
+    /// Silent install and self-update run the way a user runs them:
     /// mono TelvovoInstaller.exe -silent -partner demo -host games.demo.example.
     /// </summary>
     [Collection(InstallerCollection.Name)]
@@ -92,13 +92,13 @@ namespace Telvovo.Tests
                 string config = Path.Combine(machine.SiteInstallers, "demo-installer-config.xml");
                 File.WriteAllText(config, File.ReadAllText(config).Replace("{SERVER}/files/", "http://127.0.0.1:" + filesPort + "/files/"));
                 using (var server = new PartnerServerProcess(machine.SiteDir))
-                using (var files = new PartnerServerProcess(machine.SiteDir, filesPort))
+                using (var filesServer = new PartnerServerProcess(machine.SiteDir, filesPort))
                 {
                     Assert.False(CanConnect(41000), "something already listens on 127.0.0.1:41000");
                     string installer = machine.PrepareInstaller(machine.InstallDir, server);
                     string pipe = Path.Combine(machine.InstallDir, "ran.txt");
                     Processes.Run("mkfifo", "\"" + pipe + "\"");
-                    files.Pause();
+                    filesServer.Pause();
                     string output = null, ran = null;
                     var run = Task.Run(() => machine.RunInstaller(installer, Args, out output));
                     var progress = new StringBuilder();
@@ -114,7 +114,7 @@ namespace Telvovo.Tests
                             byte[] ping = Encoding.ASCII.GetBytes("ping__END__");
                             client.GetStream().Write(ping, 0, ping.Length);
                             Assert.True(Wait.Until(() => machine.ReadLog().Contains("Message received: ping"), TimeSpan.FromSeconds(10)), machine.ReadLog());
-                            files.Resume();
+                            filesServer.Resume();
                             Assert.True(Wait.Until(() => machine.ReadLog().Contains("FinalizeInstall"), TimeSpan.FromSeconds(30)), machine.ReadLog());
 
                             openUntilCompletion = Receive(client.Client, progress, TimeSpan.FromSeconds(2));
@@ -124,7 +124,7 @@ namespace Telvovo.Tests
                     }
                     finally
                     {
-                        files.Resume();
+                        filesServer.Resume();
                         if (ran == null)
                             ReadPipe(pipe, TimeSpan.FromSeconds(5));
                     }
@@ -263,7 +263,7 @@ class SilentProbe
             {
                 string installer = machine.PrepareInstaller(machine.InstallDir, server);
                 File.Copy(installer + ".config", Path.Combine(machine.InstallDir, "SilentProbe.exe.config"));
-                string probe = CoreTestSupport.CompileProgram(machine.InstallDir, "SilentProbe", SilentProbe, installer);
+                string probe = TestSupport.CompileProgram(machine.InstallDir, "SilentProbe", SilentProbe, installer);
                 string output;
 
                 Assert.True(0 == Processes.RunMono(probe, Args, machine.InstallDir, machine.Environment, TimeSpan.FromSeconds(60), out output), output + machine.ReadLog());

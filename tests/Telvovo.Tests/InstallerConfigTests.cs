@@ -10,7 +10,7 @@ namespace Telvovo.Tests
 {
     /// <summary>
     /// The newest installer config is fetched from the partner's installer folder under its own
-    /// name, then under two fallback names (job 1).
+    /// name, then under two fallback names.
     /// </summary>
     [Collection(InstallerCollection.Name)]
     public class InstallerConfigTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// The downloader under the install (job 1): a file is fetched in 512 KiB ranges, an interrupted
+    /// The downloader under the install: a file is fetched in 512 KiB ranges, an interrupted
     /// download resumes from its cache map, and a failed download is reported. It is called the way
     /// InstallerManager calls it: DownloadIfNewer (or DownloadPartialFile, which it queues), then Start.
     /// </summary>

@@ -12,10 +12,10 @@ namespace Telvovo.Tests
         [Fact]
         public void GetInstaller_ChoosesSilentUninstallOrProtocolFromTheCommandLine()
         {
-            string dir = CoreTestSupport.NewTempDirectory();
+            string dir = TestSupport.NewTempDirectory();
             try
             {
-                string exe = CoreTestSupport.CompileProgram(dir, "ModeProbe",
+                string exe = TestSupport.CompileProgram(dir, "ModeProbe",
                     "class ModeProbe { static void Main() { System.Console.WriteLine(Telvovo.Installer.BaseInstaller.GetInstaller().GetType().Name); } }",
                     typeof(Telvovo.Installer.BaseInstaller).Assembly.Location, "System.Windows.Forms.dll");
 
@@ -25,13 +25,13 @@ namespace Telvovo.Tests
             }
             finally
             {
-                CoreTestSupport.DeleteDirectory(dir);
+                TestSupport.DeleteDirectory(dir);
             }
         }
 
         static string Mode(string exe, string arguments)
         {
-            using (var program = new CoreTestSupport.MonoProgram(exe, arguments))
+            using (var program = new TestSupport.MonoProgram(exe, arguments))
             {
                 string line = program.NextLine(30000);
                 program.WaitForExit(10000);

@@ -11,7 +11,7 @@ using Xunit;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// InstallerManager.RunUninstall, the shared-components step of the uninstall (job 4). The
+    /// InstallerManager.RunUninstall, the shared-components step of the uninstall. The
     /// wizard that calls it needs a display, so it is called here directly.
     /// </summary>
     [Collection(InstallerCollection.Name)]
@@ -105,7 +105,7 @@ class UninstallProbe
                     File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
                 File.WriteAllText(Path.Combine(folder, id + "-installer-config.xml"),
                     "<InstallerConfig><InstallConstants><CORE>" + machine.Temp.Sub("core") + "</CORE></InstallConstants></InstallerConfig>");
-                string exe = CoreTestSupport.CompileProgram(folder, "UninstallProbe", UninstallProbe, Path.Combine(folder, "TelvovoInstaller.exe"), "System.Windows.Forms.dll");
+                string exe = TestSupport.CompileProgram(folder, "UninstallProbe", UninstallProbe, Path.Combine(folder, "TelvovoInstaller.exe"), "System.Windows.Forms.dll");
                 var environment = machine.Environment;
                 environment["DISPLAY"] = display.Name;
                 string output;

@@ -10,9 +10,9 @@ using Telvovo.Core.Player;
 namespace Telvovo.Tests
 {
     /// <summary>
-    /// Bounded waits, temp folders and reading the JSON body of a listener reply, shared by the Core* tests.
+    /// Bounded waits, temp folders, compiled probe programs and reading the JSON body of a listener reply, shared by the tests.
     /// </summary>
-    static class CoreTestSupport
+    static class TestSupport
     {
         public static bool WaitUntil(Func<bool> condition, int timeoutMs)
         {
